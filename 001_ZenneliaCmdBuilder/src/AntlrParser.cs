@@ -31,6 +31,7 @@ namespace Zennelia.CmdBuilder
 
         public Message ParseNew(string message)
         {
+            _parser = new TmParser();
             Message msg = new Message();
             msg.Original = message;
             try
@@ -92,9 +93,9 @@ namespace Zennelia.CmdBuilder
                     }
                     else
                     {
-                        // DateTime.Parse uses the current culture, so the date order depends on
-                        // the machine settings.
-                        dt = DateTime.Parse(lst[2] + " " + lst[3]);
+                        // The date is written as dd.MM.yyyy, so it is read with the program's
+                        // ru-RU culture whatever the machine settings.
+                        dt = DateTime.Parse(lst[2] + " " + lst[3], System.Globalization.CultureInfo.GetCultureInfo("ru-RU"));
                     }
                     string firmVersion = lst[4];
                     string protocolVersion = lst[5];

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Xml.Serialization;
 using log4net;
@@ -80,15 +81,15 @@ namespace Zennelia.Bll
         }
 
         /// <summary>
-        /// Saving writes the blank row too, so a reload adds a second one. The file is always
-        /// overwritten as plain XML, never as a zip.
+        /// The blank row that Load inserts is left out, so a reload adds it once. The file is
+        /// always overwritten as plain XML, never as a zip.
         /// </summary>
         public static void Save(string filename)
         {
             var serializer = new XmlSerializer(typeof(ObjectConfigData));
             using (Stream writer = new FileStream(filename, FileMode.Create, FileAccess.Write, FileShare.None))
             {
-                serializer.Serialize(writer, ObjectConfig);
+                serializer.Serialize(writer, new ObjectConfigData(ObjectConfig.Objects.Where(o => !(o.Id == 0 && o.BssNumber == "Не выбрано"))));
             }
         }
     }
