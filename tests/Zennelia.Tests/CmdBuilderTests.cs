@@ -50,6 +50,22 @@ namespace Zennelia.Tests
         }
 
         [Fact]
+        public void SetCfgRequestFromCreateCmdParsesBack()
+        {
+            var param = ">>,0,0,\r\n>,111,1,12,\r\n>,109,1,2,\r\n>,110,1,2,\r\n";
+            var request = TCmdBuilder.CreateCmd(Token.Stx, Token.Etx, "TM_DPGSM", "999999911", "SetCfg", param, true, true, false);
+            var parser = new AntlrParser();
+
+            var message = parser.ParseNew(request);
+
+            Assert.False(parser.HasError);
+            Assert.Equal("TM_DPGSM", message.Header.Password);
+            Assert.Equal(999999911, message.Header.Id);
+            Assert.Equal("SetCfg", message.Header.Cmd);
+            Assert.Equal(new[] { "111=12", "109=2", "110=2" }, message.Parameters.Select(p => $"{p.PType}={p.Value}"));
+        }
+
+        [Fact]
         public void WrongChecksumIsReportedAndDoesNotMarkTheNextFrame()
         {
             var good = GoodFrame();

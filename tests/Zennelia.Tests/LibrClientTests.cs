@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
+using Zennelia.CmdBuilder;
 using Zennelia.Libr.Client;
 
 namespace Zennelia.Tests
@@ -48,6 +49,33 @@ namespace Zennelia.Tests
                 peer.Send(Encoding.ASCII.GetBytes("\u0002,OK,\u0003,tail"));
 
                 Assert.Equal("\u0002,OK,\u0003", Encoding.ASCII.GetString(client.RecvMessage(1000)));
+                client.Close();
+            }
+        }
+
+        [Fact]
+        public void ModuleAnswersGetCfgAsConfigModulesReadsIt()
+        {
+            var client = ConnectedClient(out var peer);
+            using (peer)
+            {
+                var request = TCmdBuilder.CreateCmd(Token.Stx, Token.Etx, "TM_DPGSM", "999999911", "GetCfg", "", true, true, false);
+                client.Send(Encoding.ASCII.GetBytes(request));
+
+                var buffer = new byte[request.Length];
+                var read = 0;
+                while (read < buffer.Length)
+                    read += peer.Receive(buffer, read, buffer.Length - read, SocketFlags.None);
+                var asked = new AntlrParser().ParseNew(Encoding.ASCII.GetString(buffer));
+                var answer = new Message { Header = new Header("TM_DPGSM", 9999999, 11, DateTime.Now, asked.Header.Cmd, "OK") };
+                peer.Send(Encoding.ASCII.GetBytes(answer.ToString()));
+
+                var parser = new AntlrParser();
+                var message = parser.ParseNew(Encoding.ASCII.GetString(client.RecvMessage(1000)));
+
+                Assert.False(parser.HasError);
+                Assert.Contains("GetCfg", message.Header.Cmd);
+                Assert.Contains("OK", message.Header.Indication);
                 client.Close();
             }
         }
@@ -115,6 +143,59 @@ namespace Zennelia.Tests
 
             Assert.StartsWith("Невозможно установить соединение", error.Message);
             Assert.False(chanal.IsConnected);
+        }
+    
+        private static int FreeUdpPort()
+        {
+            using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+                return ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+        }
+
+        [Fact]
+        public void UdpRequestIsAnsweredByThePeer()
+        {
+            var port = FreeUdpPort();
+            using (var peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                var peerPort = ((IPEndPoint)peer.Client.LocalEndPoint).Port;
+                var socket = new SocketUdpClientServer(port);
+                var cmd = Encoding.ASCII.GetBytes("GetSelfTestData:1:1");
+
+                socket.SendTo(cmd, cmd.Length, "127.0.0.1", peerPort);
+                var from = new IPEndPoint(IPAddress.Any, 0);
+                Assert.Equal("GetSelfTestData:1:1", Encoding.ASCII.GetString(peer.Receive(ref from)));
+                Assert.Equal(port, from.Port);
+                peer.Send(new byte[] { 1, 2, 3 }, 3, from);
+
+                Assert.Equal(new byte[] { 1, 2, 3 }, socket.Receive(port, 2000));
+                socket.Close();
+            }
+        }
+
+        [Fact]
+        public void UdpRetryAfterTimeoutAndCloseStillReachesThePeer()
+        {
+            var port = FreeUdpPort();
+            using (var peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                var peerPort = ((IPEndPoint)peer.Client.LocalEndPoint).Port;
+                var socket = new SocketUdpClientServer(port);
+                var cmd = Encoding.ASCII.GetBytes("GetModulsTestData:11:70:1");
+                socket.SendTo(cmd, cmd.Length, "127.0.0.1", peerPort);
+
+                Assert.Empty(socket.ReceiveFrom(200));
+                socket.Close();
+
+                socket.SendTo(cmd, cmd.Length, "127.0.0.1", peerPort);
+                var from = new IPEndPoint(IPAddress.Any, 0);
+                peer.Receive(ref from);
+                peer.Receive(ref from);
+                Assert.Equal(port, from.Port);
+                peer.Send(new byte[] { 4 }, 1, from);
+
+                Assert.Equal(new byte[] { 4 }, socket.ReceiveFrom(2000));
+                socket.Close();
+            }
         }
     }
 }
