@@ -94,7 +94,7 @@ namespace Zennelia.Tests
         }
 
         [Fact]
-        public void BeginReadAnswerRaisesDataReceived()
+        public async Task BeginReadAnswerRaisesDataReceived()
         {
             var client = ConnectedClient(out var peer);
             using (peer)
@@ -105,8 +105,8 @@ namespace Zennelia.Tests
                 client.BeginReadAnswer(16);
                 peer.Send(new byte[] { 7, 8, 9 });
 
-                Assert.True(received.Task.Wait(5000));
-                Assert.Equal(new byte[] { 7, 8, 9 }, received.Task.Result);
+                Assert.Same(received.Task, await Task.WhenAny(received.Task, Task.Delay(5000)));
+                Assert.Equal(new byte[] { 7, 8, 9 }, await received.Task);
                 client.Close();
             }
         }
