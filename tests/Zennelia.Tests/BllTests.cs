@@ -20,6 +20,7 @@ namespace Zennelia.Tests
             "<ConfigData><Name>Липки</Name><BssNumber>52-014</BssNumber><Id>5214</Id></ConfigData>" +
             "<ConfigData><Name>Заречье</Name><BssNumber>12-101</BssNumber><Id>12101</Id></ConfigData>" +
             "<ConfigData><Name>Озёры</Name><BssNumber>52-020</BssNumber><Id>5220</Id></ConfigData>" +
+            "<ConfigData><Name>Без региона</Name><BssNumber>777</BssNumber><Id>777</Id></ConfigData>" +
             "</Objects></ObjectConfigData>";
 
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "zennelia-" + Guid.NewGuid().ToString("N"));
@@ -43,9 +44,13 @@ namespace Zennelia.Tests
             Config.Load(file);
 
             var objects = Config.ObjectConfig.Objects;
-            Assert.Equal(new[] { "Не выбрано", "52-014", "12-101", "52-020" }, objects.Select(o => o.BssNumber));
+            Assert.Equal(new[] { "Не выбрано", "52-014", "12-101", "52-020", "777" }, objects.Select(o => o.BssNumber));
             Assert.Equal(0, objects[0].Id);
             Assert.Equal(new[] { "1234567890", "12", "52" }, Config.ObjectConfig.GetRegions().Select(r => r.Value));
+
+            Config.Load(Path.Combine(_dir, "missing.xml"));
+
+            Assert.Same(objects, Config.ObjectConfig.Objects);
         }
 
         [Fact]
@@ -58,7 +63,7 @@ namespace Zennelia.Tests
 
             Config.Load(file);
 
-            Assert.Equal(new[] { "Не выбрано", "52-014", "12-101", "52-020" }, Config.ObjectConfig.Objects.Select(o => o.BssNumber));
+            Assert.Equal(new[] { "Не выбрано", "52-014", "12-101", "52-020", "777" }, Config.ObjectConfig.Objects.Select(o => o.BssNumber));
         }
 
         [Fact]
@@ -73,7 +78,7 @@ namespace Zennelia.Tests
             Config.Load(saved);
 
             Assert.Single(Config.ObjectConfig.Objects, o => o.Id == 0);
-            Assert.Equal(4, Config.ObjectConfig.Objects.Count);
+            Assert.Equal(5, Config.ObjectConfig.Objects.Count);
         }
 
         [Fact]

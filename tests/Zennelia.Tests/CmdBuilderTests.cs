@@ -85,6 +85,20 @@ namespace Zennelia.Tests
             Assert.Equal("GetData", message.Header.Cmd);
         }
 
+        [Fact]
+        public void ABrokenSectionStopsTheParseButKeepsTheParametersBeforeIt()
+        {
+            var param = ">>,1,1,\r\n>,5,1,53.2,\r\n>>,x,1,\r\n>,5,2,12,\r\n";
+            var frame = TCmdBuilder.CreateCmd(Token.Stx, Token.Etx, "TM_DPGSM", "005201400", "SelfTest", param, true, true, true);
+            var parser = new AntlrParser();
+
+            var message = parser.ParseNew(frame);
+
+            Assert.True(parser.HasError);
+            Assert.Equal("SelfTest", message.Header.Cmd);
+            Assert.Equal(new[] { "5.1=53.2" }, message.Parameters.Select(p => $"{p.PType}.{p.PName}={p.Value}"));
+        }
+
         [Theory]
         [InlineData("\u0002,TM_DPGSM,000004203,03.12.2026,\u0003", "Длина сообщения слишком мала!")]
         [InlineData("TM_DPGSM,000004203,03.12.2026,14:05:06,GetData,OK,>>,0ABC,", "Неверный формат сообщения (stx|etx)!")]

@@ -81,6 +81,22 @@ namespace Zennelia.Tests
         }
 
         [Fact]
+        public void MyClientErrorPaths()
+        {
+            Assert.Throws<Exception>(() => new MyClient().BeginReadAnswer(16));
+
+            var client = ConnectedClient(out var peer);
+            using (peer)
+            {
+                peer.Send(Encoding.ASCII.GetBytes("\u0002,no end"));
+
+                Assert.Equal("\u0002,no end", Encoding.ASCII.GetString(client.RecvMessage(300)));
+                client.Close();
+                Assert.False(client.IsConnected);
+            }
+        }
+
+        [Fact]
         public void RecvModbusReadsTheHeaderAndTheLengthItGives()
         {
             var client = ConnectedClient(out var peer);
@@ -127,6 +143,10 @@ namespace Zennelia.Tests
                 peer.Send(Encoding.ASCII.GetBytes("pong\rnext"));
 
                 Assert.Equal("pong", chanal.ReadTo("\r"));
+                Assert.Throws<ArgumentException>(() => chanal.ReadTo(""));
+
+                peer.Shutdown(SocketShutdown.Send);
+                Assert.Equal("next", chanal.ReadTo("\r"));
                 chanal.Dispose();
             }
         }
