@@ -38,6 +38,7 @@ namespace Zennelia.WelsaRo.Infrastructure
         private string _currRegion;
         private int _objectId;
         private string _gcomLine;
+        private int _gsmType;
         private DateTime? _vvod;
         private double _progress;
         private bool _inProgress;
@@ -138,7 +139,7 @@ namespace Zennelia.WelsaRo.Infrastructure
 
         public int ModemType { get; set; }
 
-        public int GsmType { get; set; }
+        public int GsmType { get => _gsmType; set => Set(ref _gsmType, value); }
 
         public DateTime? Vvod { get => _vvod; set => Set(ref _vvod, value); }
 
