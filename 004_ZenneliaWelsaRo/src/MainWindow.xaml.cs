@@ -105,7 +105,7 @@ namespace Zennelia.WelsaRo
                 return result;
             }
 
-            using (var fileStream = fi.Open(FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read))
+            using (var fileStream = fi.Open(FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 using (var sr = new StreamReader(fileStream, Encoding.UTF8))
                 {
@@ -150,7 +150,7 @@ namespace Zennelia.WelsaRo
                         HostName = Properties.Settings.Default.MspdIP,
                         UserName = "root",
                         Password = "<device-password>",
-                        SshHostKeyPolicy = SshHostKeyPolicy.GiveUpSecurityAndAcceptAny,
+                        SshHostKeyFingerprint = Properties.Settings.Default.SshHostKeyFingerprint,
                         FtpSecure = FtpSecure.None,
                         Timeout = TimeSpan.FromSeconds(60)
                     };
@@ -167,7 +167,7 @@ namespace Zennelia.WelsaRo
                                 var val = _shell.ExecuteCommand($"/sbin/uci get mspd48.@input[{i}].enable");
                                 if (!val.IsSuccess)
                                 {
-                                    new Exception($"Не удалось считать mspd48.@input[{i}].enable из устройства!");
+                                    throw new Exception($"Не удалось считать mspd48.@input[{i}].enable из устройства!");
                                 }
 
                                 var res = val.Output;
@@ -188,7 +188,7 @@ namespace Zennelia.WelsaRo
                             var val = _shell.ExecuteCommand("/sbin/uci get mspd48.@module[0].enable");
                             if (!val.IsSuccess)
                             {
-                                new Exception("Не удалось считать mspd48.@module[0].enable из устройства!");
+                                throw new Exception("Не удалось считать mspd48.@module[0].enable из устройства!");
                             }
 
                             var res = val.Output;
@@ -338,7 +338,7 @@ namespace Zennelia.WelsaRo
                         HostName = Properties.Settings.Default.MspdIP,
                         UserName = "root",
                         Password = "<device-password>",
-                        SshHostKeyPolicy = SshHostKeyPolicy.GiveUpSecurityAndAcceptAny,
+                        SshHostKeyFingerprint = Properties.Settings.Default.SshHostKeyFingerprint,
                         FtpSecure = FtpSecure.None,
                         Timeout = TimeSpan.FromSeconds(60)
                     };
@@ -1261,7 +1261,7 @@ namespace Zennelia.WelsaRo
                                 HostName = Properties.Settings.Default.MspdIP,
                                 UserName = "root",
                                 Password = "<device-password>",
-                                SshHostKeyPolicy = SshHostKeyPolicy.GiveUpSecurityAndAcceptAny,
+                                SshHostKeyFingerprint = Properties.Settings.Default.SshHostKeyFingerprint,
                                 FtpSecure = FtpSecure.None,
                                 Timeout = TimeSpan.FromSeconds(60)
                             };
@@ -1643,7 +1643,7 @@ namespace Zennelia.WelsaRo
                         HostName = Properties.Settings.Default.MspdIP,
                         UserName = "root",
                         Password = "<device-password>",
-                        SshHostKeyPolicy = SshHostKeyPolicy.GiveUpSecurityAndAcceptAny,
+                        SshHostKeyFingerprint = Properties.Settings.Default.SshHostKeyFingerprint,
                         FtpSecure = FtpSecure.None,
                         Timeout = TimeSpan.FromSeconds(60)
                     };
@@ -1656,7 +1656,7 @@ namespace Zennelia.WelsaRo
                         var val = _shell.ExecuteCommand(cmd);
                         if (val.IsSuccess == false)
                         {
-                            new Exception("Не удалось выполнить команду: " + cmd + "!");
+                            throw new Exception("Не удалось выполнить команду: " + cmd + "!");
                         }
 
                         var res = val.Output;
@@ -1703,7 +1703,7 @@ namespace Zennelia.WelsaRo
                         HostName = Properties.Settings.Default.MspdIP,
                         UserName = "root",
                         Password = "<device-password>",
-                        SshHostKeyPolicy = SshHostKeyPolicy.GiveUpSecurityAndAcceptAny,
+                        SshHostKeyFingerprint = Properties.Settings.Default.SshHostKeyFingerprint,
                         FtpSecure = FtpSecure.None,
                         Timeout = TimeSpan.FromSeconds(60)
                     };
@@ -1717,7 +1717,7 @@ namespace Zennelia.WelsaRo
                         var val = _shell.ExecuteCommand(cmd);
                         if (val.IsSuccess == false)
                         {
-                            new Exception("Не удалось выполнить команду: " + cmd + "!");
+                            throw new Exception("Не удалось выполнить команду: " + cmd + "!");
                         }
 
                         var res = val.Output;
@@ -1803,7 +1803,7 @@ namespace Zennelia.WelsaRo
                         HostName = Properties.Settings.Default.MspdIP,
                         UserName = "root",
                         Password = "<device-password>",
-                        SshHostKeyPolicy = SshHostKeyPolicy.GiveUpSecurityAndAcceptAny,
+                        SshHostKeyFingerprint = Properties.Settings.Default.SshHostKeyFingerprint,
                         FtpSecure = FtpSecure.None,
                         Timeout = TimeSpan.FromSeconds(60)
                     };
@@ -1873,7 +1873,7 @@ namespace Zennelia.WelsaRo
                         var val1 = _shell.ExecuteCommand(gcomCmd);
                         if (val1.IsSuccess == false)
                         {
-                            new Exception("Не удалось выполнить команду: " + gcomCmd + "!");
+                            throw new Exception("Не удалось выполнить команду: " + gcomCmd + "!");
                         }
 
                         var res = val1.Output;
@@ -2051,7 +2051,7 @@ namespace Zennelia.WelsaRo
                         HostName = Properties.Settings.Default.MspdIP,
                         UserName = "root",
                         Password = "<device-password>",
-                        SshHostKeyPolicy = SshHostKeyPolicy.GiveUpSecurityAndAcceptAny,
+                        SshHostKeyFingerprint = Properties.Settings.Default.SshHostKeyFingerprint,
                         FtpSecure = FtpSecure.None,
                         Timeout = TimeSpan.FromSeconds(60)
                     };
@@ -2270,7 +2270,7 @@ namespace Zennelia.WelsaRo
                     progress.Report(50);
                     j = 0;
 
-                    if (message != null)
+                    if (message != null && !parser.HasError && message.Header.Cmd.Contains(cmd) && message.Header.Indication.Contains("OK"))
                     {
                         cfg.ModulesSettingState.Name = $"Адрес подключенного МКАБ {mkabaddr}";
                         await Task.Delay(1000, token);

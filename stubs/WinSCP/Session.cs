@@ -2,8 +2,10 @@
 // runs commands and uploads files by SCP through SSH.NET.
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Renci.SshNet;
+using Renci.SshNet.Common;
 
 namespace WinSCP
 {
@@ -45,15 +47,18 @@ namespace WinSCP
         private ConnectionInfo _connectionInfo;
         private SshClient _ssh;
         private ScpClient _scp;
+        private string _hostKeyFingerprint;
+        private string _refusedHostKey;
 
         public event FileTransferProgressEventHandler FileTransferProgress;
 
         /// <summary>
-        /// Connects with password login. SSH.NET takes any host key when no handler refuses it,
-        /// which is the only policy the options know. Text on the channel is windows-1251.
+        /// Connects with password login once the host key is found among SshHostKeyFingerprint.
+        /// Text on the channel is windows-1251.
         /// </summary>
         public void Open(SessionOptions sessionOptions)
         {
+            _hostKeyFingerprint = sessionOptions.SshHostKeyFingerprint ?? "";
             _connectionInfo = new ConnectionInfo(sessionOptions.HostName, sessionOptions.PortNumber, sessionOptions.UserName,
                 new PasswordAuthenticationMethod(sessionOptions.UserName, sessionOptions.Password))
             {
@@ -61,7 +66,21 @@ namespace WinSCP
                 Encoding = Encoding.GetEncoding("windows-1251")
             };
             _ssh = new SshClient(_connectionInfo);
-            _ssh.Connect();
+            _ssh.HostKeyReceived += CheckHostKey;
+            try
+            {
+                _ssh.Connect();
+            }
+            catch (SshConnectionException) when (_refusedHostKey != null)
+            {
+                throw new SshConnectionException($"Host key {_refusedHostKey} of {sessionOptions.HostName} is not among the trusted fingerprints");
+            }
+        }
+
+        private void CheckHostKey(object sender, HostKeyEventArgs e)
+        {
+            e.CanTrust = _hostKeyFingerprint.Split(';').Any(f => f.Trim().EndsWith(e.FingerPrintSHA256, StringComparison.Ordinal));
+            _refusedHostKey = e.CanTrust ? null : $"{e.HostKeyName} {e.KeyLength} SHA256:{e.FingerPrintSHA256}";
         }
 
         public CommandExecutionResult ExecuteCommand(string command)
@@ -81,6 +100,7 @@ namespace WinSCP
         {
             var result = new TransferOperationResult();
             _scp = new ScpClient(_connectionInfo, RemotePathTransformation.ShellQuote);
+            _scp.HostKeyReceived += CheckHostKey;
             _scp.Uploading += (sender, e) => FileTransferProgress?.Invoke(this,
                 new FileTransferProgressEventArgs { FileProgress = e.Size > 0 ? (double)e.Uploaded / e.Size : 1 });
             try

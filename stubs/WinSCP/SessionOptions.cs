@@ -8,12 +8,6 @@ namespace WinSCP
         Scp
     }
 
-    public enum SshHostKeyPolicy
-    {
-        /// <summary>Any host key is taken.</summary>
-        GiveUpSecurityAndAcceptAny
-    }
-
     public enum FtpSecure
     {
         None
@@ -26,7 +20,11 @@ namespace WinSCP
         public string HostName { get; set; }
         public string UserName { get; set; }
         public string Password { get; set; }
-        public SshHostKeyPolicy SshHostKeyPolicy { get; set; }
+        /// <summary>
+        /// The host keys taken, separated by ';', each ending in its SHA-256 fingerprint as ssh
+        /// prints it (for example "ssh-ed25519 255 SHA256:..."); any other key is refused.
+        /// </summary>
+        public string SshHostKeyFingerprint { get; set; }
         public FtpSecure FtpSecure { get; set; }
         public TimeSpan Timeout { get; set; }
     }

@@ -153,5 +153,14 @@ namespace Zennelia.WelsaRo.Properties {
                 return ((string)(this["IbpIp"]));
             }
         }
+
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string SshHostKeyFingerprint {
+            get {
+                return ((string)(this["SshHostKeyFingerprint"]));
+            }
+        }
     }
 }
