@@ -50,15 +50,15 @@ namespace Zennelia.CmdBuilder
                     if (etxPos!= message.Length-1)
                     {
                         // Text after the first ETX is dropped.
-                        message = message.Substring(0, etxPos);
+                        message = message.Substring(0, etxPos + 1);
                     }
 
-                    //удаляем \r\n
+                    //удаляем разделитель и ETX
                     message = message.Remove(message.Length - 2, 2);
                     //проверяем контрольную сумму
                     string receivedCrc = message.Substring(message.Length - 4);
-                    // The last four characters before CR LF are the checksum in hex. A non-hex
-                    // value throws here and is caught below.
+                    // The last four characters before the comma and ETX are the checksum in hex. A
+                    // non-hex value throws here and is caught below.
                     ushort recvCrc = ushort.Parse(receivedCrc, System.Globalization.NumberStyles.AllowHexSpecifier);
                     message = message.Remove(message.Length - 4, 4);
                     {

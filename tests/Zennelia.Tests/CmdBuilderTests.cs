@@ -42,6 +42,11 @@ namespace Zennelia.Tests
                     message.Parameters.Select(p => $"{p.PType}.{p.PName}.{p.Value}.{p.ProtocolPlace}"));
                 Assert.All(message.Parameters, p => Assert.Equal("1.2", $"{p.EType}.{p.EName}"));
                 Assert.Equal(Crc16.Parse(frame.Substring(frame.Length - 6, 4)), message.Crc);
+
+                var withTail = parser.ParseNew(frame + "\r\n");
+
+                Assert.False(parser.HasError);
+                Assert.Equal(message.Crc, withTail.Crc);
             }
             finally
             {
