@@ -68,7 +68,7 @@ namespace Zennelia.Libr.Client
         {
             // Both checks are needed because Close sets Client to null. A closed client reads as
             // not connected instead of throwing.
-            get { return Client != null && Client.Connected; }
+            get { var client = Client; return client != null && client.Connected; }
         }
 
         readonly ProtocolType _proto = ProtocolType.Tcp;
@@ -115,10 +115,9 @@ namespace Zennelia.Libr.Client
             IpAddress = address;
 
             IPAddress parseIpAddress;
-            // Throws only when the address fails to parse and the port is also zero. Other bad
-            // input reaches SocketClient.Connect, which logs the error instead of throwing, so
-            // check IsConnected afterwards.
-            if (!IPAddress.TryParse(IpAddress, out parseIpAddress) && Port == 0)
+            // Throws when the address fails to parse or the port is zero. A failed connection is
+            // logged by SocketClient.Connect instead of thrown, so check IsConnected afterwards.
+            if (!IPAddress.TryParse(IpAddress, out parseIpAddress) || Port == 0)
                 throw new Exception("Неверный формат сетевого адреса либо неверное значение порта!");
 
             Client.Connect(IpAddress, Port);
@@ -130,10 +129,10 @@ namespace Zennelia.Libr.Client
         /// <param name="message">Массив байт</param>
         public void Send(byte[] message)
         {
-            // Connect must have been called once, since Client is null until then. A dropped link
-            // is reconnected to the last remote endpoint before sending.
+            // Connect must have been called once, since it gives the address and port. A closed
+            // or dropped link is reconnected to them before sending.
             if (!IsConnected)
-                Client.Connect();
+                Connect(IpAddress, Port);
 
             Client.Send(message);
         }
@@ -268,10 +267,11 @@ namespace Zennelia.Libr.Client
                 else
                     throw new Exception("Not connected!(ReadCallBack)");
             }
-            catch
+            catch (Exception ex)
             {
-                // Any exception here closes the connection and ends the read chain, including one
-                // thrown by a DataReceived handler.
+                // Any exception here is logged, closes the connection and ends the read chain,
+                // including one thrown by a DataReceived handler.
+                Log.Error(ex);
                 Close();
             }
         }

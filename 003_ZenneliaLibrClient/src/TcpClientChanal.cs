@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -15,7 +16,7 @@ namespace Zennelia.Libr.Client
 		/// <summary>
 		/// Синхронизирующий событие метод для асинхронного режима.
 		/// </summary>
-		private static readonly ManualResetEvent ConnectDone = new ManualResetEvent(false);
+		private readonly ManualResetEvent ConnectDone = new ManualResetEvent(false);
 		
 		/// <summary>
 		/// Синхронизирующий событие метод для отправки данных.
@@ -30,7 +31,7 @@ namespace Zennelia.Libr.Client
 		/// <summary>
 		/// Статус соединения для проверки асинхронного соединения.
 		/// </summary>
-		private static bool _isConnectionSuccessful;
+		private bool _isConnectionSuccessful;
 		
 		/// <summary>
 		/// Получает или задает IP адрес.
@@ -136,15 +137,14 @@ namespace Zennelia.Libr.Client
 		private void AsincConnect(Socket client, IPAddress address, int port)
 		{
 			// Reset before starting, so a signal left from an earlier attempt cannot end the wait
-			// early. The event and the success flag are static and shared by all instances.
+			// early.
 			ConnectDone.Reset();
 
 			client.BeginConnect(address, port, ConnectCallback, client);
 
-			// The wait is bounded by the socket's ReceiveTimeout, which Open sets. A value of 0
-			// makes this an instant check that returns before most connections finish, and -1
-			// waits without limit.
-			if (ConnectDone.WaitOne(client.ReceiveTimeout, false) && _isConnectionSuccessful)
+			// The wait is bounded by the socket's ReceiveTimeout, which Open sets. A value of 0 or
+			// -1 means no limit, as it does for the socket.
+			if (ConnectDone.WaitOne(client.ReceiveTimeout > 0 ? client.ReceiveTimeout : Timeout.Infinite, false) && _isConnectionSuccessful)
 				return; // ок
 
 			_isConnectionSuccessful = false;
@@ -157,7 +157,7 @@ namespace Zennelia.Libr.Client
 		/// Обработать ответ асинхронного соединения.
 		/// </summary>
 		/// <param name="asyncresult">Результат подключения.</param>
-		private static void ConnectCallback(IAsyncResult asyncresult)
+		private void ConnectCallback(IAsyncResult asyncresult)
 		{
 			try
 			{
@@ -234,12 +234,17 @@ namespace Zennelia.Libr.Client
 					throw;
 				}
 
-				// Only the first character of value is compared. The end byte is consumed but left
-				// out of the result. A closed connection (-1) ends the read with what was
-				// collected, and a receive timeout surfaces as a SocketException.
-				if (i == -1 || i == endTag[0])
+				// The whole value is compared. Its bytes are consumed but left out of the result. A
+				// closed connection (-1) ends the read with what was collected, and a receive timeout
+				// surfaces as a SocketException.
+				if (i == -1)
 					break;
 				list.Add((byte)i);
+				if (list.Count >= endTag.Length && list.Skip(list.Count - endTag.Length).SequenceEqual(endTag))
+				{
+					list.RemoveRange(list.Count - endTag.Length, endTag.Length);
+					break;
+				}
 			}
 
 			return Encoding.ASCII.GetString(list.ToArray());

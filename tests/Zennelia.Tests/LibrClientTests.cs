@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Xunit;
 using Zennelia.CmdBuilder;
 using Zennelia.Libr.Client;
+using Zennelia.Libr.Client.Models;
 
 namespace Zennelia.Tests
 {
@@ -94,6 +95,56 @@ namespace Zennelia.Tests
                 client.Close();
                 Assert.False(client.IsConnected);
             }
+
+            client.Send(Encoding.ASCII.GetBytes("GetCfg"));
+            using (var again = _listener.AcceptSocket())
+            {
+                var buffer = new byte[6];
+                Assert.Equal(6, again.Receive(buffer));
+                client.Close();
+            }
+        }
+
+        [Fact]
+        public async Task SocketClientCollectsASplitReplyAndReconnects()
+        {
+            var client = new SocketClient(ProtocolType.Tcp);
+            client.Connect("127.0.0.1", Port);
+            using (var peer = _listener.AcceptSocket())
+            {
+                client.ReceiveTimeout = 2000;
+                peer.Send(Encoding.ASCII.GetBytes("ab"));
+                var later = Task.Delay(200).ContinueWith(t => peer.Send(Encoding.ASCII.GetBytes("cd")));
+                var buffer = new byte[4];
+
+                Assert.Equal(4, client.Receive(buffer, 4));
+                Assert.Equal("abcd", Encoding.ASCII.GetString(buffer));
+                await later;
+            }
+
+            client.Connect();
+            Assert.True(client.Connected);
+            using (_listener.AcceptSocket())
+            {
+                client.Close();
+            }
+        }
+
+        [Fact]
+        public void SocketClientUdpTakesWholeDatagramsAfterConnectingAgain()
+        {
+            var port = FreeUdpPort();
+            var client = new SocketClient(ProtocolType.Udp);
+            client.Connect("127.0.0.1", port);
+            client.Connect("127.0.0.1", port);
+            client.ReceiveTimeout = 2000;
+
+            client.Send(Encoding.ASCII.GetBytes("hello"));
+            var buffer = new byte[5];
+
+            Assert.Equal(5, client.Receive(buffer, 5));
+            Assert.Equal("hello", Encoding.ASCII.GetString(buffer));
+            client.Close();
         }
 
         [Fact]
@@ -149,6 +200,12 @@ namespace Zennelia.Tests
                 Assert.Equal("next", chanal.ReadTo("\r"));
                 chanal.Dispose();
             }
+
+            var untimed = new TcpClientChanal();
+            untimed.Init(new List<string> { "127.0.0.1", Port.ToString(), "0" });
+            untimed.Open();
+            Assert.True(untimed.IsConnected);
+            untimed.Dispose();
         }
 
         [Fact]

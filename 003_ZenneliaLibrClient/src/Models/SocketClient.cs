@@ -80,7 +80,7 @@ namespace Zennelia.Libr.Client.Models
             try
             {
                 IPAddress addr;
-                if (!IPAddress.TryParse(hostname, out addr) && port == 0)
+                if (!IPAddress.TryParse(hostname, out addr) || port == 0)
                     throw new Exception("Неверный формат сетевого адреса либо неверное значение порта!");
                 IPEndPoint ep = new IPEndPoint(addr, port);
 
@@ -89,6 +89,7 @@ namespace Zennelia.Libr.Client.Models
                 // branch also runs on the first call.
                 if (_socket.Connected || !Equals(ep, RemoteEndPoint))
                 {
+                    _socket.Close();
                     var sockType = _p == ProtocolType.Tcp ? SocketType.Stream : SocketType.Dgram;
                     _socket = new Socket(AddressFamily.InterNetwork, sockType, _p);
                 }
@@ -123,7 +124,10 @@ namespace Zennelia.Libr.Client.Models
                 if (RemoteEndPoint == null) return;
             
                 if (_socket.Connected)
+                {
                     _socket.Close();
+                    _socket = new Socket(AddressFamily.InterNetwork, _p == ProtocolType.Tcp ? SocketType.Stream : SocketType.Dgram, _p);
+                }
 
                 _socket.Connect(RemoteEndPoint);
             }
@@ -171,11 +175,11 @@ namespace Zennelia.Libr.Client.Models
                 if (ProtocolType == ProtocolType.Udp)
                 {
                     EndPoint remote = RemoteEndPoint;
-                    count += _socket.ReceiveFrom(buffer, 1, SocketFlags.None, ref remote);
+                    count += _socket.ReceiveFrom(buffer, count, size - count, SocketFlags.None, ref remote);
                 }
                 else if (_socket.Available > 0)
                 {
-                    count += _socket.Receive(buffer, _socket.Available > size ? size : _socket.Available, SocketFlags.None);
+                    count += _socket.Receive(buffer, count, _socket.Available > size - count ? size - count : _socket.Available, SocketFlags.None);
                 }
             } while (DateTime.UtcNow < stopTime && count < size);
 
