@@ -64,6 +64,12 @@ namespace Zennelia.Tests
             Config.Load(file);
 
             Assert.Equal(new[] { "Не выбрано", "52-014", "12-101", "52-020", "777" }, Config.ObjectConfig.Objects.Select(o => o.BssNumber));
+
+            Config.ObjectConfig.Objects.RemoveAt(4);
+            Config.Save(file);
+            Config.Load(file);
+
+            Assert.Equal(new[] { "Не выбрано", "52-014", "12-101", "52-020" }, Config.ObjectConfig.Objects.Select(o => o.BssNumber));
         }
 
         [Fact]
@@ -149,6 +155,18 @@ namespace Zennelia.Tests
 
             Assert.Equal(new[] { NotifyCollectionChangedAction.Add }, changes);
             Assert.True(context.Sent >= 1);
+
+            var madeWithoutContext = await Task.Run(() => new AsyncObservableCollection<SimpleTextData>());
+            SynchronizationContext.SetSynchronizationContext(context);
+            try
+            {
+                madeWithoutContext.Add(new SimpleTextData { Text = "1.2", Value = "48" });
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(saved);
+            }
+            Assert.Single(madeWithoutContext);
         }
     }
 }

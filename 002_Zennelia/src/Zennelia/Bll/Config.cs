@@ -82,7 +82,8 @@ namespace Zennelia.Bll
 
         /// <summary>
         /// The blank row that Load inserts is left out, so a reload adds it once. The file is
-        /// always overwritten as plain XML, never as a zip.
+        /// always overwritten as plain XML, never as a zip, and the zip beside it is removed so
+        /// that Load reads what was saved.
         /// </summary>
         public static void Save(string filename)
         {
@@ -91,6 +92,10 @@ namespace Zennelia.Bll
             {
                 serializer.Serialize(writer, new ObjectConfigData(ObjectConfig.Objects.Where(o => !(o.Id == 0 && o.BssNumber == "Не выбрано"))));
             }
+
+            var zip = filename.Replace(".xml", ".zip");
+            if (zip != filename)
+                File.Delete(zip);
         }
     }
 }

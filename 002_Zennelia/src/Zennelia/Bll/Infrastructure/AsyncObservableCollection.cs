@@ -14,9 +14,9 @@ namespace Zennelia.Bll.Infrastructure
     {
         /// <summary>
         /// Captured at construction, so the collection must be created on the thread whose
-        /// listeners should receive events.
+        /// listeners should receive events. Without one, events are raised on the changing thread.
         /// </summary>
-        private SynchronizationContext _synchronizationContext = SynchronizationContext.Current;
+        private SynchronizationContext _synchronizationContext = SynchronizationContext.Current ?? new SynchronizationContext();
 
         public AsyncObservableCollection()
         {
