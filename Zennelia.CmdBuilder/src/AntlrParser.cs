@@ -37,9 +37,8 @@ namespace Zennelia.CmdBuilder
             try
             {
                 // Anything shorter than 45 characters is rejected before any framing check.
-                if (message.Length< 45
-                    )
-                { 
+                if (message.Length < 45)
+                {
                     throw new Exception("Длина сообщения слишком мала!");
                 }
                 // Only the first STX and the first ETX are used, and STX must come before ETX.

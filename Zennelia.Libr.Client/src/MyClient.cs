@@ -29,12 +29,7 @@ namespace Zennelia.Libr.Client
         /// <summary>
         /// Клиент, сообщается с удаленной сущностью по протоколу
         /// </summary>
-        IClient
-        Client
-        {
-            get;
-            set;
-        }
+        IClient Client { get; set; }
 
         /// <summary>
         /// Задает или получает сетевой порт

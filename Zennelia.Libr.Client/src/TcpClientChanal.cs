@@ -224,15 +224,7 @@ namespace Zennelia.Libr.Client
 
 			while (true)
 			{
-				int i;
-				try
-				{
-					i = ReadByte();
-				}
-				catch
-				{
-					throw;
-				}
+				var i = ReadByte();
 
 				// The whole value is compared. Its bytes are consumed but left out of the result. A
 				// closed connection (-1) ends the read with what was collected, and a receive timeout

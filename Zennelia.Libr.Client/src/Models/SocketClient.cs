@@ -17,7 +17,7 @@ namespace Zennelia.Libr.Client.Models
         
         Socket _socket;
         EndPoint _remote;
-        readonly ProtocolType _p;
+        readonly ProtocolType _protocol;
 
         /// <summary>
         /// Создает экземпляр класса
@@ -28,7 +28,7 @@ namespace Zennelia.Libr.Client.Models
             // TCP gets a stream socket, and every other protocol gets a datagram socket.
             var sockType = p == ProtocolType.Tcp ? SocketType.Stream : SocketType.Dgram;
             _socket = new Socket(AddressFamily.InterNetwork, sockType, p);
-            _p = p;
+            _protocol = p;
         }
 
         /// <summary>
@@ -90,11 +90,11 @@ namespace Zennelia.Libr.Client.Models
                 if (_socket.Connected || !Equals(ep, RemoteEndPoint))
                 {
                     _socket.Close();
-                    var sockType = _p == ProtocolType.Tcp ? SocketType.Stream : SocketType.Dgram;
-                    _socket = new Socket(AddressFamily.InterNetwork, sockType, _p);
+                    var sockType = _protocol == ProtocolType.Tcp ? SocketType.Stream : SocketType.Dgram;
+                    _socket = new Socket(AddressFamily.InterNetwork, sockType, _protocol);
                 }
 
-                if (_p == ProtocolType.Udp)
+                if (_protocol == ProtocolType.Udp)
                 {
                     // For UDP, the local port is bound to the same number as the remote port, on
                     // all local addresses.
@@ -126,7 +126,7 @@ namespace Zennelia.Libr.Client.Models
                 if (_socket.Connected)
                 {
                     _socket.Close();
-                    _socket = new Socket(AddressFamily.InterNetwork, _p == ProtocolType.Tcp ? SocketType.Stream : SocketType.Dgram, _p);
+                    _socket = new Socket(AddressFamily.InterNetwork, _protocol == ProtocolType.Tcp ? SocketType.Stream : SocketType.Dgram, _protocol);
                 }
 
                 _socket.Connect(RemoteEndPoint);

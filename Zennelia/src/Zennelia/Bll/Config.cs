@@ -40,10 +40,9 @@ namespace Zennelia.Bll
                 {
                     // Only the first ".xml" substring changes, so "c:\xml\sites.xml" becomes
                     // "c:\zip\sites.zip".
-                    var ff= _fileName.Replace(".xml", ".zip");
-                    var ff4 = File.Exists(ff);
+                    var zipFileName = _fileName.Replace(".xml", ".zip");
                     var serializer = new XmlSerializer(typeof(ObjectConfigData));
-                    if (!ff4)
+                    if (!File.Exists(zipFileName))
                     {
                         using (Stream reader = File.OpenRead(_fileName))
                         {
@@ -56,10 +55,10 @@ namespace Zennelia.Bll
                     else
                     {
                         // The whole zip is unpacked into memory before parsing.
-                        byte[] ddd1 = Zip.DoSingleUnZip(File.ReadAllBytes(ff),"ZIP_PASSWORD_PLACEHOLDER");
+                        byte[] xml = Zip.DoSingleUnZip(File.ReadAllBytes(zipFileName),"ZIP_PASSWORD_PLACEHOLDER");
                         using (Stream reader = new MemoryStream())
                         {
-                            reader.Write(ddd1, 0, ddd1.Length);
+                            reader.Write(xml, 0, xml.Length);
                             // Rewind so the serializer reads from the start of the data just
                             // written.
                             reader.Seek(0, SeekOrigin.Begin);

@@ -82,14 +82,12 @@ namespace Zennelia.Bll
         private static ConfigData ParseConfigData(XElement profileElement)
         {
 
-            var config_data = new ConfigData
+            return new ConfigData
             {
                 BssNumber = profileElement.Attribute("BssNumber") != null ? profileElement.Attribute("BssNumber").Value : "9999",
                 Id = profileElement.Attribute("Id") != null ? int.Parse(profileElement.Attribute("Id").Value) : 0,
                 Name = profileElement.Attribute("Name") != null ? profileElement.Attribute("Name").Value : "ERROR_Config",
             };
-
-            return config_data; 
         }
 
         /// <summary>
@@ -99,15 +97,13 @@ namespace Zennelia.Bll
         private static ApnData ParseApnData(XElement profileElement)
         {
 
-            var apn_data = new ApnData
+            return new ApnData
             {
                 Name = profileElement.Attribute("Name") != null ? profileElement.Attribute("Name").Value : "ERROR_Config",
                 Apn = profileElement.Attribute("Apn") != null ? profileElement.Attribute("Apn").Value : "internet",
                 Password = profileElement.Attribute("Password") != null ? profileElement.Attribute("Password").Value : "",
                 Username = profileElement.Attribute("Username") != null ? profileElement.Attribute("Username").Value : "",
             };
-
-            return apn_data;
         }
 
         /// <summary>
@@ -116,13 +112,11 @@ namespace Zennelia.Bll
         private static LoadCastomerData ParseLoadCastomerData(XElement profileElement)
         {
 
-            var load_castomer_data = new LoadCastomerData
+            return new LoadCastomerData
             {
                 Id = profileElement.Attribute("Id") != null ? int.Parse(profileElement.Attribute("Id").Value) : 0,
                 Name = profileElement.Attribute("Name") != null ? profileElement.Attribute("Name").Value : "ERROR_Config",
             };
-
-            return load_castomer_data;
         }
     }
 }

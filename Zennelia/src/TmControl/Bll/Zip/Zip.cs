@@ -75,7 +75,7 @@ namespace TmControl.Bll.Zip
         /// </summary>
         public static byte[] DoSingleUnZip(byte[] bytes, string password = "")
         {
-            var rezultFromDevice = new byte[0];       
+            var result = new byte[0];       
          
             using (var memoryStreamOut = new MemoryStream(bytes))
             using (var zipStream = new ZipInputStream(memoryStreamOut))
@@ -93,12 +93,12 @@ namespace TmControl.Bll.Zip
                     {
                         StreamUtils.Copy(zipStream, memoryStreamIn, buffer);
 
-                        rezultFromDevice = memoryStreamIn.ToArray();
+                        result = memoryStreamIn.ToArray();
                     }
                 }
             }
 
-            return rezultFromDevice;
+            return result;
         }
     }
 }
