@@ -155,16 +155,16 @@ namespace Zennelia.WelsaRo
                         Timeout = TimeSpan.FromSeconds(60)
                     };
 
-                    using (var _shell = new Session())
+                    using (var session = new Session())
                     {
-                        _shell.Open(sessionOptions);
+                        session.Open(sessionOptions);
 
                         if (cfg.AsduDesign == 1)
                         {
-                            var o = false;
+                            var inputEnabled = false;
                             for (var i = 0; i < 3; i++)
                             {
-                                var val = _shell.ExecuteCommand($"/sbin/uci get mspd48.@input[{i}].enable");
+                                var val = session.ExecuteCommand($"/sbin/uci get mspd48.@input[{i}].enable");
                                 if (!val.IsSuccess)
                                 {
                                     throw new Exception($"Не удалось считать mspd48.@input[{i}].enable из устройства!");
@@ -175,17 +175,17 @@ namespace Zennelia.WelsaRo
                                 {
                                     if (v > 0)
                                     {
-                                        o = true;
+                                        inputEnabled = true;
                                         break;
                                     }
                                 }
                             }
 
-                            cfg.MkddDiscrete.IsEnable = o;
+                            cfg.MkddDiscrete.IsEnable = inputEnabled;
                         }
                         else
                         {
-                            var val = _shell.ExecuteCommand("/sbin/uci get mspd48.@module[0].enable");
+                            var val = session.ExecuteCommand("/sbin/uci get mspd48.@module[0].enable");
                             if (!val.IsSuccess)
                             {
                                 throw new Exception("Не удалось считать mspd48.@module[0].enable из устройства!");
@@ -209,7 +209,7 @@ namespace Zennelia.WelsaRo
                         cfg.GetDataStatus.CurrentState = "Off";
                         progress.Report(0);
 
-                        var i1 = 0;
+                        var polled = 0;
 
                         var listDevice = cfg.DeviceViewModels.Where(w => w.IsEnable).ToList();
                         var listMk = cfg.Modules.Where(w => w.IsEnable).ToList();
@@ -249,8 +249,8 @@ namespace Zennelia.WelsaRo
                                 throw new Exception("Попытка проверить устройство не удалась!");
                             }
 
-                            i1++;
-                            int val = i1 * 100 / sum;
+                            polled++;
+                            int val = polled * 100 / sum;
                             progress.Report(val);
                             await Task.Delay(1000, token);
                         }
@@ -288,8 +288,8 @@ namespace Zennelia.WelsaRo
                                 throw new Exception("Попытка проверить устройство не удалась!");
                             }
 
-                            i1++;
-                            var val = i1 * 100 / sum;
+                            polled++;
+                            var val = polled * 100 / sum;
                             progress.Report(val);
                         }
 
@@ -343,16 +343,16 @@ namespace Zennelia.WelsaRo
                         Timeout = TimeSpan.FromSeconds(60)
                     };
 
-                    using (var _shell = new Session())
+                    using (var session = new Session())
                     {
-                        _shell.FileTransferProgress += OnTransferProgress;
-                        _shell.Open(sessionOptions);
+                        session.FileTransferProgress += OnTransferProgress;
+                        session.Open(sessionOptions);
 
                         cfg.SettingState.Name = "Подключение к устройству АСДУ ТМ3 успешно";
                         Thread.Sleep(1000);
 
                         cfg.SettingState.Name = "Чтение серийного номера ядра";
-                        var val = _shell.ExecuteCommand("/sbin/uci get mspd48.main.serial");
+                        var val = session.ExecuteCommand("/sbin/uci get mspd48.main.serial");
                         if (!val.IsSuccess)
                         {
                             throw new Exception("Не удалось считать серийный номер ядра из устройства!");
@@ -361,7 +361,7 @@ namespace Zennelia.WelsaRo
                         var res = val.Output;
                         int.Parse(res);
 
-                        val = _shell.ExecuteCommand("/sbin/uci get mspd48.main.processor");
+                        val = session.ExecuteCommand("/sbin/uci get mspd48.main.processor");
                         var processor = val.IsSuccess ? val.Output.TrimEnd() : "IMX287";
                         if (!string.IsNullOrEmpty(processor))
                         {
@@ -370,7 +370,7 @@ namespace Zennelia.WelsaRo
 
                         cfg.SettingState.Name = "Чтение исполнения";
                         var design = 0;
-                        val = _shell.ExecuteCommand("/sbin/uci get mspd48.main.devicetype");
+                        val = session.ExecuteCommand("/sbin/uci get mspd48.main.devicetype");
                         var strDesign = val.IsSuccess ? val.Output.TrimEnd() : "";
                         if (!string.IsNullOrEmpty(strDesign))
                         {
@@ -382,7 +382,7 @@ namespace Zennelia.WelsaRo
 
                         if (processor == "NUC9X-DEV")
                         {
-                            val = _shell.ExecuteCommand("cat /tmp/sysinfo/model");
+                            val = session.ExecuteCommand("cat /tmp/sysinfo/model");
                             var strModel = val.IsSuccess ? val.Output.TrimEnd() : "";
                             if (!string.IsNullOrEmpty(strModel))
                             {
@@ -443,76 +443,75 @@ namespace Zennelia.WelsaRo
 
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{ecounter.ConfigString}[{-1}].enable='{(ecounter.IsEnable ? 1 : 0)}'"
+                                Cmd = $"uci set mspd48.@{ecounter.ConfigString}[-1].enable='{(ecounter.IsEnable ? 1 : 0)}'"
                             });
 
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{ecounter.ConfigString}[{-1}].type='{ecounter.Type}'"
+                                Cmd = $"uci set mspd48.@{ecounter.ConfigString}[-1].type='{ecounter.Type}'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{ecounter.ConfigString}[{-1}].ename='{ecounter.Ename}'"
+                                Cmd = $"uci set mspd48.@{ecounter.ConfigString}[-1].ename='{ecounter.Ename}'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{ecounter.ConfigString}[{-1}].address='{ecounter.Address}'"
+                                Cmd = $"uci set mspd48.@{ecounter.ConfigString}[-1].address='{ecounter.Address}'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{ecounter.ConfigString}[{-1}].device='{ecounter.Device}'"
+                                Cmd = $"uci set mspd48.@{ecounter.ConfigString}[-1].device='{ecounter.Device}'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{ecounter.ConfigString}[{-1}].baudrate='{ecounter.Baudrate}'"
+                                Cmd = $"uci set mspd48.@{ecounter.ConfigString}[-1].baudrate='{ecounter.Baudrate}'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{ecounter.ConfigString}[{-1}].databits='{ecounter.Databits}'"
+                                Cmd = $"uci set mspd48.@{ecounter.ConfigString}[-1].databits='{ecounter.Databits}'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{ecounter.ConfigString}[{-1}].stopbit='{ecounter.Stopbit}'"
+                                Cmd = $"uci set mspd48.@{ecounter.ConfigString}[-1].stopbit='{ecounter.Stopbit}'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{ecounter.ConfigString}[{-1}].parity='{ecounter.Parity}'"
+                                Cmd = $"uci set mspd48.@{ecounter.ConfigString}[-1].parity='{ecounter.Parity}'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{ecounter.ConfigString}[{-1}].sendtimeout='{ecounter.Sendtimeout}'"
+                                Cmd = $"uci set mspd48.@{ecounter.ConfigString}[-1].sendtimeout='{ecounter.Sendtimeout}'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{ecounter.ConfigString}[{-1}].recvtimeout='{ecounter.Recvtimeout}'"
+                                Cmd = $"uci set mspd48.@{ecounter.ConfigString}[-1].recvtimeout='{ecounter.Recvtimeout}'"
                             });
 
                             cmdList.Add(new SshCmdData
                             {
                                 Cmd =
-                                    $"uci set mspd48.@{ecounter.ConfigString}[{-1}].betweentimeout='{ecounter.Betweentimeout}'"
+                                    $"uci set mspd48.@{ecounter.ConfigString}[-1].betweentimeout='{ecounter.Betweentimeout}'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{ecounter.ConfigString}[{-1}].cmd='{ecounter.RadioCmd}'"
+                                Cmd = $"uci set mspd48.@{ecounter.ConfigString}[-1].cmd='{ecounter.RadioCmd}'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{ecounter.ConfigString}[{-1}].plc='{ecounter.RadioType}'"
+                                Cmd = $"uci set mspd48.@{ecounter.ConfigString}[-1].plc='{ecounter.RadioType}'"
                             });
 
-                            string ss = string.IsNullOrEmpty(ecounter.Hex) ? "0" : "1";
+                            var hex = string.IsNullOrEmpty(ecounter.Hex) ? "0" : "1";
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{ecounter.ConfigString}[{-1}].hex='{ss}'"
+                                Cmd = $"uci set mspd48.@{ecounter.ConfigString}[-1].hex='{hex}'"
                             });
 
-                            var isPoverkaChecked = ecounter.Poverka;
-                            if (isPoverkaChecked != null)
+                            if (ecounter.Poverka != null)
                             {
                                 cmdList.Add(new SshCmdData
                                 {
-                                    Cmd = $"uci set mspd48.@{ecounter.ConfigString}[{-1}].poverka='{ecounter.Poverka}'"
+                                    Cmd = $"uci set mspd48.@{ecounter.ConfigString}[-1].poverka='{ecounter.Poverka}'"
                                 });
                             }
                         }
@@ -527,11 +526,11 @@ namespace Zennelia.WelsaRo
 
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{ibp.ConfigString}[{-1}].enable='{(ibp.IsEnable ? 1 : 0)}'"
+                                Cmd = $"uci set mspd48.@{ibp.ConfigString}[-1].enable='{(ibp.IsEnable ? 1 : 0)}'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{ibp.ConfigString}[{-1}].type='{ibp.Type}'"
+                                Cmd = $"uci set mspd48.@{ibp.ConfigString}[-1].type='{ibp.Type}'"
                             });
 
                             var device = ibp.Device;
@@ -546,48 +545,48 @@ namespace Zennelia.WelsaRo
 
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{ibp.ConfigString}[{-1}].ename='{ibp.Ename}'"
+                                Cmd = $"uci set mspd48.@{ibp.ConfigString}[-1].ename='{ibp.Ename}'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{ibp.ConfigString}[{-1}].address='{ibp.Address}'"
+                                Cmd = $"uci set mspd48.@{ibp.ConfigString}[-1].address='{ibp.Address}'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{ibp.ConfigString}[{-1}].device='{device}'"
+                                Cmd = $"uci set mspd48.@{ibp.ConfigString}[-1].device='{device}'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{ibp.ConfigString}[{-1}].baudrate='{ibp.Baudrate}'"
+                                Cmd = $"uci set mspd48.@{ibp.ConfigString}[-1].baudrate='{ibp.Baudrate}'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{ibp.ConfigString}[{-1}].databits='{ibp.Databits}'"
+                                Cmd = $"uci set mspd48.@{ibp.ConfigString}[-1].databits='{ibp.Databits}'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{ibp.ConfigString}[{-1}].stopbit='{ibp.Stopbit}'"
+                                Cmd = $"uci set mspd48.@{ibp.ConfigString}[-1].stopbit='{ibp.Stopbit}'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{ibp.ConfigString}[{-1}].parity='{ibp.Parity}'"
+                                Cmd = $"uci set mspd48.@{ibp.ConfigString}[-1].parity='{ibp.Parity}'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{ibp.ConfigString}[{-1}].sendtimeout='{ibp.Sendtimeout}'"
+                                Cmd = $"uci set mspd48.@{ibp.ConfigString}[-1].sendtimeout='{ibp.Sendtimeout}'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{ibp.ConfigString}[{-1}].recvtimeout='{ibp.Recvtimeout}'"
+                                Cmd = $"uci set mspd48.@{ibp.ConfigString}[-1].recvtimeout='{ibp.Recvtimeout}'"
                             });
                             cmdList.Add(new SshCmdData
                             {
                                 Cmd =
-                                    $"uci set mspd48.@{ibp.ConfigString}[{-1}].betweentimeout='{ibp.Betweentimeout}'"
+                                    $"uci set mspd48.@{ibp.ConfigString}[-1].betweentimeout='{ibp.Betweentimeout}'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{ibp.ConfigString}[{-1}].ktran='{ibp.Ktran}'"
+                                Cmd = $"uci set mspd48.@{ibp.ConfigString}[-1].ktran='{ibp.Ktran}'"
                             });
                             if (ibp.Bindport > 0)
                             {
@@ -599,7 +598,7 @@ namespace Zennelia.WelsaRo
 
                                 cmdList.Add(new SshCmdData
                                 {
-                                    Cmd = $"uci set mspd48.@{ibp.ConfigString}[{-1}].bindport='{n}'"
+                                    Cmd = $"uci set mspd48.@{ibp.ConfigString}[-1].bindport='{n}'"
                                 });
                             }
 
@@ -607,7 +606,7 @@ namespace Zennelia.WelsaRo
                             {
                                 cmdList.Add(new SshCmdData
                                 {
-                                    Cmd = $"uci set mspd48.@{ibp.ConfigString}[{-1}].read='{ibp.CommunityRead}'"
+                                    Cmd = $"uci set mspd48.@{ibp.ConfigString}[-1].read='{ibp.CommunityRead}'"
                                 });
                             }
 
@@ -615,7 +614,7 @@ namespace Zennelia.WelsaRo
                             {
                                 cmdList.Add(new SshCmdData
                                 {
-                                    Cmd = $"uci set mspd48.@{ibp.ConfigString}[{-1}].write='{ibp.CommunityWrite}'"
+                                    Cmd = $"uci set mspd48.@{ibp.ConfigString}[-1].write='{ibp.CommunityWrite}'"
                                 });
                             }
 
@@ -634,110 +633,110 @@ namespace Zennelia.WelsaRo
 
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{dgu.ConfigString}[{-1}].enable='{(dgu.IsEnable ? 1 : 0)}'"
+                                Cmd = $"uci set mspd48.@{dgu.ConfigString}[-1].enable='{(dgu.IsEnable ? 1 : 0)}'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{dgu.ConfigString}[{-1}].type='{dgu.Type}'"
+                                Cmd = $"uci set mspd48.@{dgu.ConfigString}[-1].type='{dgu.Type}'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{dgu.ConfigString}[{-1}].ename='{dgu.Ename}'"
+                                Cmd = $"uci set mspd48.@{dgu.ConfigString}[-1].ename='{dgu.Ename}'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{dgu.ConfigString}[{-1}].address='{dgu.Address}'"
+                                Cmd = $"uci set mspd48.@{dgu.ConfigString}[-1].address='{dgu.Address}'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{dgu.ConfigString}[{-1}].device='{dgu.Device}'"
+                                Cmd = $"uci set mspd48.@{dgu.ConfigString}[-1].device='{dgu.Device}'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{dgu.ConfigString}[{-1}].baudrate='{dgu.Baudrate}'"
+                                Cmd = $"uci set mspd48.@{dgu.ConfigString}[-1].baudrate='{dgu.Baudrate}'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{dgu.ConfigString}[{-1}].databits='{dgu.Databits}'"
+                                Cmd = $"uci set mspd48.@{dgu.ConfigString}[-1].databits='{dgu.Databits}'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{dgu.ConfigString}[{-1}].stopbit='{dgu.Stopbit}'"
+                                Cmd = $"uci set mspd48.@{dgu.ConfigString}[-1].stopbit='{dgu.Stopbit}'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{dgu.ConfigString}[{-1}].parity='{dgu.Parity}'"
+                                Cmd = $"uci set mspd48.@{dgu.ConfigString}[-1].parity='{dgu.Parity}'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{dgu.ConfigString}[{-1}].sendtimeout='{dgu.Sendtimeout}'"
+                                Cmd = $"uci set mspd48.@{dgu.ConfigString}[-1].sendtimeout='{dgu.Sendtimeout}'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.@{dgu.ConfigString}[{-1}].recvtimeout='{dgu.Recvtimeout}'"
+                                Cmd = $"uci set mspd48.@{dgu.ConfigString}[-1].recvtimeout='{dgu.Recvtimeout}'"
                             });
                             cmdList.Add(new SshCmdData
                             {
                                 Cmd =
-                                    $"uci set mspd48.@{dgu.ConfigString}[{-1}].betweentimeout='{dgu.Betweentimeout}'"
+                                    $"uci set mspd48.@{dgu.ConfigString}[-1].betweentimeout='{dgu.Betweentimeout}'"
                             });
                         }
 
                         var pvv = cfg.Pvv;
-                        cmdList.Add(new SshCmdData { Cmd = $"uci delete mspd48.@{pvv.ConfigString}[{0}]" });
+                        cmdList.Add(new SshCmdData { Cmd = $"uci delete mspd48.@{pvv.ConfigString}[0]" });
                         cmdList.Add(new SshCmdData { Cmd = $"uci add mspd48 {pvv.ConfigString}" });
 
                         cmdList.Add(new SshCmdData
                         {
-                            Cmd = $"uci set mspd48.@{pvv.ConfigString}[{-1}].enable='{(pvv.IsEnable ? 1 : 0)}'"
+                            Cmd = $"uci set mspd48.@{pvv.ConfigString}[-1].enable='{(pvv.IsEnable ? 1 : 0)}'"
                         });
                         cmdList.Add(new SshCmdData
                         {
-                            Cmd = $"uci set mspd48.@{pvv.ConfigString}[{-1}].type='{pvv.Type}'"
+                            Cmd = $"uci set mspd48.@{pvv.ConfigString}[-1].type='{pvv.Type}'"
                         });
                         cmdList.Add(new SshCmdData
                         {
-                            Cmd = $"uci set mspd48.@{pvv.ConfigString}[{-1}].ename='{pvv.Ename}'"
+                            Cmd = $"uci set mspd48.@{pvv.ConfigString}[-1].ename='{pvv.Ename}'"
                         });
                         cmdList.Add(new SshCmdData
                         {
-                            Cmd = $"uci set mspd48.@{pvv.ConfigString}[{-1}].address='{pvv.Address}'"
+                            Cmd = $"uci set mspd48.@{pvv.ConfigString}[-1].address='{pvv.Address}'"
                         });
                         cmdList.Add(new SshCmdData
                         {
-                            Cmd = $"uci set mspd48.@{pvv.ConfigString}[{-1}].device='{pvv.Device}'"
+                            Cmd = $"uci set mspd48.@{pvv.ConfigString}[-1].device='{pvv.Device}'"
                         });
                         cmdList.Add(new SshCmdData
                         {
-                            Cmd = $"uci set mspd48.@{pvv.ConfigString}[{-1}].baudrate='{pvv.Baudrate}'"
+                            Cmd = $"uci set mspd48.@{pvv.ConfigString}[-1].baudrate='{pvv.Baudrate}'"
                         });
                         cmdList.Add(new SshCmdData
                         {
-                            Cmd = $"uci set mspd48.@{pvv.ConfigString}[{-1}].databits='{pvv.Databits}'"
+                            Cmd = $"uci set mspd48.@{pvv.ConfigString}[-1].databits='{pvv.Databits}'"
                         });
                         cmdList.Add(new SshCmdData
                         {
-                            Cmd = $"uci set mspd48.@{pvv.ConfigString}[{-1}].stopbit='{pvv.Stopbit}'"
+                            Cmd = $"uci set mspd48.@{pvv.ConfigString}[-1].stopbit='{pvv.Stopbit}'"
                         });
                         cmdList.Add(new SshCmdData
                         {
-                            Cmd = $"uci set mspd48.@{pvv.ConfigString}[{-1}].parity='{pvv.Parity}'"
+                            Cmd = $"uci set mspd48.@{pvv.ConfigString}[-1].parity='{pvv.Parity}'"
                         });
                         cmdList.Add(new SshCmdData
                         {
-                            Cmd = $"uci set mspd48.@{pvv.ConfigString}[{-1}].sendtimeout='{pvv.Sendtimeout}'"
+                            Cmd = $"uci set mspd48.@{pvv.ConfigString}[-1].sendtimeout='{pvv.Sendtimeout}'"
                         });
                         cmdList.Add(new SshCmdData
                         {
-                            Cmd = $"uci set mspd48.@{pvv.ConfigString}[{-1}].recvtimeout='{pvv.Recvtimeout}'"
+                            Cmd = $"uci set mspd48.@{pvv.ConfigString}[-1].recvtimeout='{pvv.Recvtimeout}'"
                         });
                         cmdList.Add(new SshCmdData
                         {
-                            Cmd = $"uci set mspd48.@{pvv.ConfigString}[{-1}].betweentimeout='{pvv.Betweentimeout}'"
+                            Cmd = $"uci set mspd48.@{pvv.ConfigString}[-1].betweentimeout='{pvv.Betweentimeout}'"
                         });
                         cmdList.Add(new SshCmdData
                         {
-                            Cmd = $"uci set mspd48.@{pvv.ConfigString}[{-1}].etype='{pvv.Etype}'"
+                            Cmd = $"uci set mspd48.@{pvv.ConfigString}[-1].etype='{pvv.Etype}'"
                         });
 
                         var network = "wan2";
@@ -750,7 +749,7 @@ namespace Zennelia.WelsaRo
                                 Cmd = "/sbin/uci set network.wan.proto='3g'"
                             });
 
-                            val = _shell.ExecuteCommand("/sbin/uci get mspd48.@input[0].enable");
+                            val = session.ExecuteCommand("/sbin/uci get mspd48.@input[0].enable");
                             res = val.IsSuccess ? val.Output.TrimEnd() : "";
 
                             if (string.IsNullOrEmpty(res))
@@ -789,42 +788,42 @@ namespace Zennelia.WelsaRo
 
                                     cmdList.Add(new SshCmdData
                                     {
-                                        Cmd = $"uci delete mspd48.@{"input"}[{i}]"
+                                        Cmd = $"uci delete mspd48.@input[{i}]"
                                     });
                                     cmdList.Add(new SshCmdData
                                     {
-                                        Cmd = $"uci add mspd48 {"input"}"
-                                    });
-
-                                    cmdList.Add(new SshCmdData
-                                    {
-                                        Cmd = $"uci set mspd48.@{"input"}[{-1}].enable='{1}'"
-                                    });
-                                    cmdList.Add(new SshCmdData
-                                    {
-                                        Cmd = $"uci set mspd48.@{"input"}[{-1}].etype='{51}'"
-                                    });
-                                    cmdList.Add(new SshCmdData
-                                    {
-                                        Cmd = $"uci set mspd48.@{"input"}[{-1}].ename='{1}'"
-                                    });
-                                    cmdList.Add(new SshCmdData
-                                    {
-                                        Cmd = $"uci set mspd48.@{"input"}[{-1}].ptype='{200}'"
-                                    });
-                                    cmdList.Add(new SshCmdData
-                                    {
-                                        Cmd = $"uci set mspd48.@{"input"}[{-1}].pname='{9 + i}'"
+                                        Cmd = "uci add mspd48 input"
                                     });
 
                                     cmdList.Add(new SshCmdData
                                     {
-                                        Cmd = $"uci set mspd48.@{"input"}[{-1}].port='{port}'"
+                                        Cmd = "uci set mspd48.@input[-1].enable='1'"
+                                    });
+                                    cmdList.Add(new SshCmdData
+                                    {
+                                        Cmd = "uci set mspd48.@input[-1].etype='51'"
+                                    });
+                                    cmdList.Add(new SshCmdData
+                                    {
+                                        Cmd = "uci set mspd48.@input[-1].ename='1'"
+                                    });
+                                    cmdList.Add(new SshCmdData
+                                    {
+                                        Cmd = "uci set mspd48.@input[-1].ptype='200'"
+                                    });
+                                    cmdList.Add(new SshCmdData
+                                    {
+                                        Cmd = $"uci set mspd48.@input[-1].pname='{9 + i}'"
                                     });
 
                                     cmdList.Add(new SshCmdData
                                     {
-                                        Cmd = $"uci set mspd48.@{"input"}[{-1}].inv='{0}'"
+                                        Cmd = $"uci set mspd48.@input[-1].port='{port}'"
+                                    });
+
+                                    cmdList.Add(new SshCmdData
+                                    {
+                                        Cmd = "uci set mspd48.@input[-1].inv='0'"
                                     });
                                 }
                             }
@@ -922,33 +921,33 @@ namespace Zennelia.WelsaRo
                         {
                             cmdList.Add(new SshCmdData { Cmd = "echo '#!/bin/sh' > /bin/tester.sh" });
                             cmdList.Add(new SshCmdData { Cmd = $"echo 'if ! ping -q -c 3 -W 30 {cfg.ServerName} > /dev/null; then' >> /bin/tester.sh" });
-                            cmdList.Add(new SshCmdData { Cmd = $"echo '   echo ping 1 err' >> /bin/tester.sh" });
-                            cmdList.Add(new SshCmdData { Cmd = $"echo '   logger ping 1 err' >> /bin/tester.sh" });
+                            cmdList.Add(new SshCmdData { Cmd = "echo '   echo ping 1 err' >> /bin/tester.sh" });
+                            cmdList.Add(new SshCmdData { Cmd = "echo '   logger ping 1 err' >> /bin/tester.sh" });
                             cmdList.Add(new SshCmdData
                             {
                                 Cmd = $"echo '   if ! ping -q -c 2 -W 30 {Properties.Settings.Default.MwanIp} > /dev/null; then' >> /bin/tester.sh"
                             });
-                            cmdList.Add(new SshCmdData { Cmd = $"echo '       (ifup -a; sleep 20;/etc/init.d/firewall restart)&' >> /bin/tester.sh" });
-                            cmdList.Add(new SshCmdData { Cmd = $"echo '       echo wan err: ifup all' >> /bin/tester.sh" });
-                            cmdList.Add(new SshCmdData { Cmd = $"echo '       logger wan err: ifup all' >> /bin/tester.sh" });
+                            cmdList.Add(new SshCmdData { Cmd = "echo '       (ifup -a; sleep 20;/etc/init.d/firewall restart)&' >> /bin/tester.sh" });
+                            cmdList.Add(new SshCmdData { Cmd = "echo '       echo wan err: ifup all' >> /bin/tester.sh" });
+                            cmdList.Add(new SshCmdData { Cmd = "echo '       logger wan err: ifup all' >> /bin/tester.sh" });
 
-                            cmdList.Add(new SshCmdData { Cmd = $"echo '   else' >> /bin/tester.sh" });
-                            cmdList.Add(new SshCmdData { Cmd = $"echo '       (/etc/init.d/firewall restart)&' >> /bin/tester.sh" });
-                            cmdList.Add(new SshCmdData { Cmd = $"echo '       echo firewall restart' >> /bin/tester.sh" });
-                            cmdList.Add(new SshCmdData { Cmd = $"echo '       logger firewall restart' >> /bin/tester.sh" });
-                            cmdList.Add(new SshCmdData { Cmd = $"echo '   fi' >> /bin/tester.sh" });
-                            cmdList.Add(new SshCmdData { Cmd = $"echo 'else' >> /bin/tester.sh" });
-                            cmdList.Add(new SshCmdData { Cmd = $"echo '   echo wan OK' >> /bin/tester.sh" });
-                            cmdList.Add(new SshCmdData { Cmd = $"echo '   logger wan OK' >> /bin/tester.sh" });
-                            cmdList.Add(new SshCmdData { Cmd = $"echo 'fi' >> /bin/tester.sh" });
-                            cmdList.Add(new SshCmdData { Cmd = $"echo 'exit 0' >> /bin/tester.sh" });
+                            cmdList.Add(new SshCmdData { Cmd = "echo '   else' >> /bin/tester.sh" });
+                            cmdList.Add(new SshCmdData { Cmd = "echo '       (/etc/init.d/firewall restart)&' >> /bin/tester.sh" });
+                            cmdList.Add(new SshCmdData { Cmd = "echo '       echo firewall restart' >> /bin/tester.sh" });
+                            cmdList.Add(new SshCmdData { Cmd = "echo '       logger firewall restart' >> /bin/tester.sh" });
+                            cmdList.Add(new SshCmdData { Cmd = "echo '   fi' >> /bin/tester.sh" });
+                            cmdList.Add(new SshCmdData { Cmd = "echo 'else' >> /bin/tester.sh" });
+                            cmdList.Add(new SshCmdData { Cmd = "echo '   echo wan OK' >> /bin/tester.sh" });
+                            cmdList.Add(new SshCmdData { Cmd = "echo '   logger wan OK' >> /bin/tester.sh" });
+                            cmdList.Add(new SshCmdData { Cmd = "echo 'fi' >> /bin/tester.sh" });
+                            cmdList.Add(new SshCmdData { Cmd = "echo 'exit 0' >> /bin/tester.sh" });
                         }
                         else if (cfg.AsduDesign == 1)
                         {
-                            cmdList.Add(new SshCmdData { Cmd = $"echo '#!/bin/sh' > /bin/tester.sh" });
+                            cmdList.Add(new SshCmdData { Cmd = "echo '#!/bin/sh' > /bin/tester.sh" });
                             cmdList.Add(new SshCmdData { Cmd = $"echo 'if ! ping -q -c 3 -W 30 {cfg.ServerName} > /dev/null; then' >> /bin/tester.sh" });
-                            cmdList.Add(new SshCmdData { Cmd = $"echo '   echo ping 1 err' >> /bin/tester.sh" });
-                            cmdList.Add(new SshCmdData { Cmd = $"echo '   logger ping 1 err' >> /bin/tester.sh" });
+                            cmdList.Add(new SshCmdData { Cmd = "echo '   echo ping 1 err' >> /bin/tester.sh" });
+                            cmdList.Add(new SshCmdData { Cmd = "echo '   logger ping 1 err' >> /bin/tester.sh" });
                             cmdList.Add(new SshCmdData
                             {
                                 Cmd = $"echo '   if ! ping -q -c 2 -W 30 {Properties.Settings.Default.MwanIp} > /dev/null; then' >> /bin/tester.sh"
@@ -958,38 +957,38 @@ namespace Zennelia.WelsaRo
                                 cmdList.Add(new SshCmdData
                                 {
                                     Cmd =
-                                        $"echo '       (/usr/sbin/modemUP.sh; sleep 10; /etc/init.d/network restart; sleep 20;/etc/init.d/firewall restart)&' >> /bin/tester.sh"
+                                        "echo '       (/usr/sbin/modemUP.sh; sleep 10; /etc/init.d/network restart; sleep 20;/etc/init.d/firewall restart)&' >> /bin/tester.sh"
                                 });
-                                cmdList.Add(new SshCmdData { Cmd = $"echo '       echo wan err: wan restart' >> /bin/tester.sh" });
+                                cmdList.Add(new SshCmdData { Cmd = "echo '       echo wan err: wan restart' >> /bin/tester.sh" });
                             }
                             else if (processor == "IMX287")
                             {
                                 cmdList.Add(new SshCmdData
                                 {
-                                    Cmd = $"echo '       (/usr/sbin/modemUP.sh; sleep 10; ifup wan; sleep 20;/etc/init.d/firewall restart)&' >> /bin/tester.sh"
+                                    Cmd = "echo '       (/usr/sbin/modemUP.sh; sleep 10; ifup wan; sleep 20;/etc/init.d/firewall restart)&' >> /bin/tester.sh"
                                 });
-                                cmdList.Add(new SshCmdData { Cmd = $"echo '       echo wan err: wan restart' >> /bin/tester.sh" });
+                                cmdList.Add(new SshCmdData { Cmd = "echo '       echo wan err: wan restart' >> /bin/tester.sh" });
                             }
                             else
                             {
                                 cmdList.Add(new SshCmdData
                                 {
-                                    Cmd = $"echo '       (ifup wan; sleep 20;/etc/init.d/firewall restart)&' >> /bin/tester.sh"
+                                    Cmd = "echo '       (ifup wan; sleep 20;/etc/init.d/firewall restart)&' >> /bin/tester.sh"
                                 });
-                                cmdList.Add(new SshCmdData { Cmd = $"echo '       echo wan err: wan restart' >> /bin/tester.sh" });
+                                cmdList.Add(new SshCmdData { Cmd = "echo '       echo wan err: wan restart' >> /bin/tester.sh" });
                             }
-                            cmdList.Add(new SshCmdData { Cmd = $"echo '       logger wan err: wan restart' >> /bin/tester.sh" });
+                            cmdList.Add(new SshCmdData { Cmd = "echo '       logger wan err: wan restart' >> /bin/tester.sh" });
 
-                            cmdList.Add(new SshCmdData { Cmd = $"echo '   else' >> /bin/tester.sh" });
-                            cmdList.Add(new SshCmdData { Cmd = $"echo '       (/etc/init.d/firewall restart)&' >> /bin/tester.sh" });
-                            cmdList.Add(new SshCmdData { Cmd = $"echo '       echo firewall restart' >> /bin/tester.sh" });
-                            cmdList.Add(new SshCmdData { Cmd = $"echo '       logger firewall restart' >> /bin/tester.sh" });
-                            cmdList.Add(new SshCmdData { Cmd = $"echo '   fi' >> /bin/tester.sh" });
-                            cmdList.Add(new SshCmdData { Cmd = $"echo 'else' >> /bin/tester.sh" });
-                            cmdList.Add(new SshCmdData { Cmd = $"echo '   echo wan OK' >> /bin/tester.sh" });
-                            cmdList.Add(new SshCmdData { Cmd = $"echo '   logger wan OK' >> /bin/tester.sh" });
-                            cmdList.Add(new SshCmdData { Cmd = $"echo 'fi' >> /bin/tester.sh" });
-                            cmdList.Add(new SshCmdData { Cmd = $"echo 'exit 0' >> /bin/tester.sh" });
+                            cmdList.Add(new SshCmdData { Cmd = "echo '   else' >> /bin/tester.sh" });
+                            cmdList.Add(new SshCmdData { Cmd = "echo '       (/etc/init.d/firewall restart)&' >> /bin/tester.sh" });
+                            cmdList.Add(new SshCmdData { Cmd = "echo '       echo firewall restart' >> /bin/tester.sh" });
+                            cmdList.Add(new SshCmdData { Cmd = "echo '       logger firewall restart' >> /bin/tester.sh" });
+                            cmdList.Add(new SshCmdData { Cmd = "echo '   fi' >> /bin/tester.sh" });
+                            cmdList.Add(new SshCmdData { Cmd = "echo 'else' >> /bin/tester.sh" });
+                            cmdList.Add(new SshCmdData { Cmd = "echo '   echo wan OK' >> /bin/tester.sh" });
+                            cmdList.Add(new SshCmdData { Cmd = "echo '   logger wan OK' >> /bin/tester.sh" });
+                            cmdList.Add(new SshCmdData { Cmd = "echo 'fi' >> /bin/tester.sh" });
+                            cmdList.Add(new SshCmdData { Cmd = "echo 'exit 0' >> /bin/tester.sh" });
                         }
 
                         cmdList.Add(new SshCmdData { Cmd = "chmod 755 /bin/tester.sh" });
@@ -1016,10 +1015,10 @@ namespace Zennelia.WelsaRo
                         ////кключить модули
                         cmdList.Add(new SshCmdData
                         {
-                            Cmd = $"/sbin/uci delete mspd48.comport1.devices"
+                            Cmd = "/sbin/uci delete mspd48.comport1.devices"
                         });
                         cmdList.Add(new SshCmdData { Cmd = "/sbin/uci delete mspd48.comport2.devices" });
-                        var crl1 = false;
+                        var hasClimatModule = false;
                         foreach (var module in cfg.Modules.Where(w => w.IsEnable))
                         {
                             cmdList.Add(new SshCmdData
@@ -1028,42 +1027,42 @@ namespace Zennelia.WelsaRo
                             });
                             if (module.Address == 2)
                             {
-                                crl1 = true;
+                                hasClimatModule = true;
                             }
                         }
 
-                        if (crl1)
+                        if (hasClimatModule)
                         {
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.climat.enable='{1}'"
+                                Cmd = "uci set mspd48.climat.enable='1'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.climat.etype='{MaxCmdPercent}'"
+                                Cmd = "uci set mspd48.climat.etype='60'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.climat.cond1on='{23}'"
+                                Cmd = "uci set mspd48.climat.cond1on='23'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.climat.cond1off='{20}'"
+                                Cmd = "uci set mspd48.climat.cond1off='20'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.climat.cond2on='{25}'"
+                                Cmd = "uci set mspd48.climat.cond2on='25'"
                             });
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.climat.cond2off='{22}'"
+                                Cmd = "uci set mspd48.climat.cond2off='22'"
                             });
                         }
                         else
                         {
                             cmdList.Add(new SshCmdData
                             {
-                                Cmd = $"uci set mspd48.climat.enable='{0}'"
+                                Cmd = "uci set mspd48.climat.enable='0'"
                             });
                         }
 
@@ -1093,7 +1092,7 @@ namespace Zennelia.WelsaRo
 
                             if (!string.IsNullOrEmpty(cmd.Cmd))
                             {
-                                _shell.ExecuteCommand(cmd.Cmd);
+                                session.ExecuteCommand(cmd.Cmd);
                             }
 
                             var percent = (++cmdNumber) * MaxCmdPercent / cmdList.Count;
@@ -1102,8 +1101,8 @@ namespace Zennelia.WelsaRo
                         }
 
                         cfg.SettingState.Name = "Остановка служб";
-                        _shell.ExecuteCommand("/etc/init.d/mspd48 stop");
-                        _shell.ExecuteCommand("rm /sbin/MSPD48");
+                        session.ExecuteCommand("/etc/init.d/mspd48 stop");
+                        session.ExecuteCommand("rm /sbin/MSPD48");
 
                         cfg.SettingState.Name = "Копируем файлы";
                         token.ThrowIfCancellationRequested();
@@ -1125,29 +1124,29 @@ namespace Zennelia.WelsaRo
                         transferOptions.ResumeSupport.State = TransferResumeSupportState.Off;
                         transferOptions.FilePermissions = new FilePermissions(755);
 
-                        _shell.PutFiles(firmwareMspd, "/sbin/MSPD48", false, transferOptions).Check();
+                        session.PutFiles(firmwareMspd, "/sbin/MSPD48", false, transferOptions).Check();
                         progress.Report(MaxTransferPercent);
 
-                        _shell.ExecuteCommand("chmod 755 /sbin/MSPD48");
+                        session.ExecuteCommand("chmod 755 /sbin/MSPD48");
 
                         token.ThrowIfCancellationRequested();
 
                         //проверка фала crontabs
                         cfg.SettingState.Name = "Проверка файла диспетчера задач";
-                        val = _shell.ExecuteCommand("cat /etc/crontabs/root");
+                        val = session.ExecuteCommand("cat /etc/crontabs/root");
                         var crontabs = val.IsSuccess ? val.Output : "";
                         if (crontabs.Length < 30)
                         {
-                            _shell.ExecuteCommand("echo '*/15 * * * * /bin/tester.sh' > /etc/crontabs/root").Check();
-                            _shell.ExecuteCommand("echo '*/20 * * * * /etc/init.d/mspd48 start' >> /etc/crontabs/root").Check();
+                            session.ExecuteCommand("echo '*/15 * * * * /bin/tester.sh' > /etc/crontabs/root").Check();
+                            session.ExecuteCommand("echo '*/20 * * * * /etc/init.d/mspd48 start' >> /etc/crontabs/root").Check();
                             if (cfg.AsduDesign == 2)
                             {
-                                _shell.ExecuteCommand("echo '* * * * * /usr/sbin/wdi_reset.sh' >> /etc/crontabs/root").Check();
+                                session.ExecuteCommand("echo '* * * * * /usr/sbin/wdi_reset.sh' >> /etc/crontabs/root").Check();
                             }
 
-                            _shell.ExecuteCommand("echo '0 3 * * 4 /etc/init.d/mspd48 restart' >> /etc/crontabs/root").Check();
+                            session.ExecuteCommand("echo '0 3 * * 4 /etc/init.d/mspd48 restart' >> /etc/crontabs/root").Check();
 
-                            val = _shell.ExecuteCommand("cat /etc/crontabs/root");
+                            val = session.ExecuteCommand("cat /etc/crontabs/root");
                             crontabs = val.IsSuccess ? val.Output : "";
                             if (crontabs.Length < 50)
                             {
@@ -1159,16 +1158,16 @@ namespace Zennelia.WelsaRo
 
                         if (cfg.Vvod != null)
                         {
-                            _shell.ExecuteCommand(
+                            session.ExecuteCommand(
                                 $"/sbin/uci set mspd48.main.commissioning='{cfg.Vvod.Value.ToShortDateString()}'");
-                            _shell.ExecuteCommand($"/sbin/uci set mspd48.main.needsend='{1}'");
+                            session.ExecuteCommand("/sbin/uci set mspd48.main.needsend='1'");
                         }
 
                         token.ThrowIfCancellationRequested();
 
                         if (!string.IsNullOrEmpty(cfg.Installer))
                         {
-                            val = _shell.ExecuteCommand("/sbin/uci get mspd48.main.installer");
+                            val = session.ExecuteCommand("/sbin/uci get mspd48.main.installer");
                             var oldInstaller = val.IsSuccess ? val.Output.TrimEnd() : "";
                             var encoding = Encoding.GetEncoding("koi8");
                             var inst2 = MainParamsViewModel.ReEncode(encoding, Encoding.GetEncoding("windows-1251"), oldInstaller);
@@ -1177,37 +1176,37 @@ namespace Zennelia.WelsaRo
                                 token.ThrowIfCancellationRequested();
                                 var s = MainParamsViewModel.ReEncode(Encoding.GetEncoding("windows-1251"),
                                 encoding, $"uci set mspd48.main.installer_back='{inst2}'");
-                                _shell.ExecuteCommand(s);
+                                session.ExecuteCommand(s);
                             }
                             var s1 = MainParamsViewModel.ReEncode(Encoding.GetEncoding("windows-1251"),
                                 Encoding.GetEncoding("koi8"), $"uci set mspd48.main.installer='{cfg.Installer}'");
-                            _shell.ExecuteCommand(s1);
+                            session.ExecuteCommand(s1);
                         }
 
                         var d = new DateTimeOffset(DateTime.Now);
 
-                        val = _shell.ExecuteCommand("/sbin/uci get mspd48.main.installtime");
+                        val = session.ExecuteCommand("/sbin/uci get mspd48.main.installtime");
                         var installTime = val.IsSuccess ? val.Output.TrimEnd() : "";
                         if (!string.IsNullOrEmpty(installTime))
                         {
                             token.ThrowIfCancellationRequested();
-                            _shell.ExecuteCommand(
+                            session.ExecuteCommand(
                                 $"/sbin/uci set mspd48.main.installtime_back='{installTime}'");
                         }
 
                         token.ThrowIfCancellationRequested();
-                        _shell.ExecuteCommand($"/sbin/uci set mspd48.main.installtime='{d}'");
+                        session.ExecuteCommand($"/sbin/uci set mspd48.main.installtime='{d}'");
 
-                        _shell.ExecuteCommand("/sbin/uci commit");
+                        session.ExecuteCommand("/sbin/uci commit");
 
                         await Task.Delay(3000, token);
                         token.ThrowIfCancellationRequested();
 
                         cfg.SettingState.Name = "Запуск служб";
-                        _shell.ExecuteCommand("/etc/init.d/network reload");
-                        _shell.ExecuteCommand("/etc/init.d/dnsmasq reload");
+                        session.ExecuteCommand("/etc/init.d/network reload");
+                        session.ExecuteCommand("/etc/init.d/dnsmasq reload");
 
-                        _shell.ExecuteCommand("reboot");
+                        session.ExecuteCommand("reboot");
                         await Task.Delay(40000, token);
                         progress.Report(MaxTransferPercent + 3);
 
@@ -1266,15 +1265,15 @@ namespace Zennelia.WelsaRo
                                 Timeout = TimeSpan.FromSeconds(60)
                             };
 
-                            using (var _shell = new Session())
+                            using (var session = new Session())
                             {
-                                _shell.Open(sessionOptions);
+                                session.Open(sessionOptions);
 
                                 cfg.SettingState.Name = "Подключение к устройству АСДУ ТМ3 успешно";
                                 Thread.Sleep(1000);
 
                                 cfg.SettingState.Name = "Чтение номера станции";
-                                var val = _shell.ExecuteCommand("/sbin/uci get mspd48.main.address");
+                                var val = session.ExecuteCommand("/sbin/uci get mspd48.main.address");
                                 if (!val.IsSuccess)
                                 {
                                     throw new Exception("Не удалось считать номер станции из устройства!");
@@ -1295,7 +1294,7 @@ namespace Zennelia.WelsaRo
                                 }
 
                                 cfg.SettingState.Name = "Чтение серийного номера ядра";
-                                val = _shell.ExecuteCommand("/sbin/uci get mspd48.main.serial");
+                                val = session.ExecuteCommand("/sbin/uci get mspd48.main.serial");
                                 if (!val.IsSuccess)
                                 {
                                     throw new Exception("Не удалось считать серийный номер ядра из устройства!");
@@ -1304,15 +1303,11 @@ namespace Zennelia.WelsaRo
                                 res = val.Output;
                                 int.Parse(res);
 
-                                val = _shell.ExecuteCommand("/sbin/uci get mspd48.main.processor");
-                                if (val.IsSuccess)
-                                {
-                                    val.Output.TrimEnd();
-                                }
+                                session.ExecuteCommand("/sbin/uci get mspd48.main.processor");
 
                                 cfg.SettingState.Name = "Чтение исполнения";
                                 var design = 0;
-                                val = _shell.ExecuteCommand("/sbin/uci get mspd48.main.devicetype");
+                                val = session.ExecuteCommand("/sbin/uci get mspd48.main.devicetype");
                                 res = val.IsSuccess ? val.Output.TrimEnd() : "";
                                 if (!string.IsNullOrEmpty(res) && int.TryParse(res, out design) && design > 0)
                                 {
@@ -1324,16 +1319,15 @@ namespace Zennelia.WelsaRo
                                 cfg.SettingState.Name = "Чтение параметров сервера";
 
                                 //значение сервера
-                                val = _shell.ExecuteCommand("/sbin/uci get mspd48.socket.address");
+                                val = session.ExecuteCommand("/sbin/uci get mspd48.socket.address");
                                 if (!val.IsSuccess)
                                 {
                                     throw new Exception("Не удалось считать адрес сервера из устройства!");
                                 }
 
-                                var s1 = val.Output.TrimEnd();
-                                cfg.ServerName = s1.TrimEnd();
+                                cfg.ServerName = val.Output.TrimEnd();
 
-                                val = _shell.ExecuteCommand("/sbin/uci get mspd48.socket.port");
+                                val = session.ExecuteCommand("/sbin/uci get mspd48.socket.port");
                                 if (!val.IsSuccess)
                                 {
                                     throw new Exception("Не удалось считать порт сервера из устройства!");
@@ -1341,9 +1335,9 @@ namespace Zennelia.WelsaRo
 
                                 cfg.ServerPort = int.Parse(val.Output.TrimEnd());
 
-                                val = _shell.ExecuteCommand("/sbin/uci get mspd48.socket.recvtimeout");
-                                var s2 = val.IsSuccess ? val.Output.TrimEnd() : "10000";
-                                cfg.ServerTimeout = int.Parse(s2);
+                                val = session.ExecuteCommand("/sbin/uci get mspd48.socket.recvtimeout");
+                                var recvTimeout = val.IsSuccess ? val.Output.TrimEnd() : "10000";
+                                cfg.ServerTimeout = int.Parse(recvTimeout);
 
                                 progress.Report(10);
                                 cfg.SettingState.Name = "Чтение параметров связи";
@@ -1351,22 +1345,22 @@ namespace Zennelia.WelsaRo
 
                                 if (cfg.AsduDesign == 0)
                                 {
-                                    val = _shell.ExecuteCommand("/sbin/uci get network.wan.ipaddr");
+                                    val = session.ExecuteCommand("/sbin/uci get network.wan.ipaddr");
                                     var ip = val.IsSuccess ? val.Output.TrimEnd() : "";
                                     if (!string.IsNullOrEmpty(ip))
                                     {
                                         cfg.IsDhcp = false;
                                         cfg.IpAddress = ip;
-                                        val = _shell.ExecuteCommand("/sbin/uci get network.wan.netmask");
+                                        val = session.ExecuteCommand("/sbin/uci get network.wan.netmask");
                                         var mask = val.IsSuccess ? val.Output.TrimEnd() : "";
 
                                         cfg.MaskAddress = mask;
-                                        val = _shell.ExecuteCommand("/sbin/uci get network.wan.gateway");
+                                        val = session.ExecuteCommand("/sbin/uci get network.wan.gateway");
 
                                         var gw = val.IsSuccess ? val.Output.TrimEnd() : "";
 
                                         cfg.GwAddress = gw;
-                                        val = _shell.ExecuteCommand("/sbin/uci get network.wan.dns");
+                                        val = session.ExecuteCommand("/sbin/uci get network.wan.dns");
                                         var dns = val.IsSuccess ? val.Output.TrimEnd() : "";
                                         var arr = dns.Split(' ');
 
@@ -1385,14 +1379,14 @@ namespace Zennelia.WelsaRo
                                     network = "wan";
                                 }
 
-                                val = _shell.ExecuteCommand($"/sbin/uci get network.{network}.apn");
+                                val = session.ExecuteCommand($"/sbin/uci get network.{network}.apn");
                                 cfg.Apn = val.IsSuccess ? val.Output.TrimEnd() : "internet";
-                                val = _shell.ExecuteCommand($"/sbin/uci get network.{network}.username");
+                                val = session.ExecuteCommand($"/sbin/uci get network.{network}.username");
                                 cfg.Login = val.IsSuccess ? val.Output.TrimEnd() : "";
-                                val = _shell.ExecuteCommand($"/sbin/uci get network.{network}.password");
+                                val = session.ExecuteCommand($"/sbin/uci get network.{network}.password");
                                 cfg.Password = val.IsSuccess ? val.Output.TrimEnd() : "";
 
-                                val = _shell.ExecuteCommand("/sbin/uci get mspd48.main.commissioning");
+                                val = session.ExecuteCommand("/sbin/uci get mspd48.main.commissioning");
                                 var strVvod = val.IsSuccess ? val.Output.TrimEnd() : "";
                                 if (!string.IsNullOrEmpty(strVvod) && DateTime.TryParse(strVvod, out var v))
                                 {
@@ -1403,7 +1397,7 @@ namespace Zennelia.WelsaRo
                                 cfg.SettingState.Name = "Чтение параметров настройки электросчетчиков";
                                 for (var i = 0; i < 3; i++)
                                 {
-                                    val = _shell.ExecuteCommand($"/sbin/uci get mspd48.@ecounter[{i}].enable");
+                                    val = session.ExecuteCommand($"/sbin/uci get mspd48.@ecounter[{i}].enable");
                                     var res1 = val.IsSuccess ? val.Output.TrimEnd() : "0";
                                     if (!string.IsNullOrEmpty(res1) && int.TryParse(res1, out var isE))
                                     {
@@ -1423,18 +1417,18 @@ namespace Zennelia.WelsaRo
                                         }
                                         else
                                         {
-                                            val = _shell.ExecuteCommand($"/sbin/uci get mspd48.@ecounter[{i}].type");
+                                            val = session.ExecuteCommand($"/sbin/uci get mspd48.@ecounter[{i}].type");
                                             cfg.Ecounters[i].Type = int.Parse(val.IsSuccess ? val.Output.TrimEnd() : "0");
-                                            val = _shell.ExecuteCommand($"/sbin/uci get mspd48.@ecounter[{i}].device");
+                                            val = session.ExecuteCommand($"/sbin/uci get mspd48.@ecounter[{i}].device");
                                             cfg.Ecounters[i].Device = val.IsSuccess ? val.Output.TrimEnd() : "/dev/ttyAPP2";
-                                            val = _shell.ExecuteCommand($"/sbin/uci get mspd48.@ecounter[{i}].address");
+                                            val = session.ExecuteCommand($"/sbin/uci get mspd48.@ecounter[{i}].address");
                                             cfg.Ecounters[i].Address = val.IsSuccess ? val.Output.TrimEnd() : "0";
-                                            val = _shell.ExecuteCommand($"/sbin/uci get mspd48.@ecounter[{i}].cmd");
+                                            val = session.ExecuteCommand($"/sbin/uci get mspd48.@ecounter[{i}].cmd");
                                             cfg.Ecounters[i].RadioCmd = val.IsSuccess ? val.Output.TrimEnd() : "";
-                                            val = _shell.ExecuteCommand($"/sbin/uci get mspd48.@ecounter[{i}].hex");
+                                            val = session.ExecuteCommand($"/sbin/uci get mspd48.@ecounter[{i}].hex");
                                             var hex = val.IsSuccess ? val.Output.TrimEnd() : "";
                                             cfg.Ecounters[i].Hex = hex.Equals("0") ? "" : hex;
-                                            val = _shell.ExecuteCommand($"/sbin/uci get mspd48.@ecounter[{i}].plc");
+                                            val = session.ExecuteCommand($"/sbin/uci get mspd48.@ecounter[{i}].plc");
                                             var plcStr = val.IsSuccess ? val.Output.TrimEnd() : "";
                                             var plcRadioType = 0;
                                             if (!string.IsNullOrEmpty(plcStr) && int.TryParse(plcStr, out var t))
@@ -1451,7 +1445,7 @@ namespace Zennelia.WelsaRo
                                 cfg.SettingState.Name = "Чтение параметров настройки ЭПУ";
                                 for (var i = 0; i < 3; i++)
                                 {
-                                    val = _shell.ExecuteCommand($"/sbin/uci get mspd48.@ibp[{i}].enable");
+                                    val = session.ExecuteCommand($"/sbin/uci get mspd48.@ibp[{i}].enable");
                                     var res1 = val.IsSuccess ? val.Output.TrimEnd() : "0";
 
                                     if (!string.IsNullOrEmpty(res1) && int.TryParse(res1, out var isE))
@@ -1470,20 +1464,20 @@ namespace Zennelia.WelsaRo
                                         }
                                         else
                                         {
-                                            val = _shell.ExecuteCommand($"/sbin/uci get mspd48.@ibp[{i}].type");
+                                            val = session.ExecuteCommand($"/sbin/uci get mspd48.@ibp[{i}].type");
                                             cfg.Ibps[i].Type = int.Parse(val.IsSuccess ? val.Output.TrimEnd() : "1");
-                                            val = _shell.ExecuteCommand($"/sbin/uci get mspd48.@ibp[{i}].device");
+                                            val = session.ExecuteCommand($"/sbin/uci get mspd48.@ibp[{i}].device");
                                             cfg.Ibps[i].Device = val.IsSuccess ? val.Output.TrimEnd() : "/dev/ttyAPP3";
-                                            val = _shell.ExecuteCommand($"/sbin/uci get mspd48.@ibp[{i}].address");
+                                            val = session.ExecuteCommand($"/sbin/uci get mspd48.@ibp[{i}].address");
                                             cfg.Ibps[i].Address = val.IsSuccess ? val.Output.TrimEnd() : "1";
                                             if (cfg.Ibps[i].IsEthernet() && cfg.Ibps[i].Device != Properties.Settings.Default.IbpIp
                                                 && cfg.Ibps[i].Device.StartsWith(Properties.Settings.Default.IbpIp.Substring(0, Properties.Settings.Default.IbpIp.Length - 1)))
                                             {
                                                 cfg.Ibps[i].Device = Properties.Settings.Default.IbpIp;
                                             }
-                                            val = _shell.ExecuteCommand($"/sbin/uci get mspd48.@ibp[{i}].ktran");
+                                            val = session.ExecuteCommand($"/sbin/uci get mspd48.@ibp[{i}].ktran");
                                             var ktran = val.IsSuccess ? val.Output.TrimEnd() : "";
-                                            cfg.Ibps[i].Ktran = string.IsNullOrEmpty(ktran) ? "" : cfg.Ibps[i].Ktran = ktran;
+                                            cfg.Ibps[i].Ktran = ktran;
                                         }
                                     }
                                 }
@@ -1492,7 +1486,7 @@ namespace Zennelia.WelsaRo
                                 cfg.SettingState.Name = "Чтение параметров настройки ПВВ";
                                 for (var i = 0; i < 1; i++)
                                 {
-                                    val = _shell.ExecuteCommand($"/sbin/uci get mspd48.@free[{i}].enable");
+                                    val = session.ExecuteCommand($"/sbin/uci get mspd48.@free[{i}].enable");
                                     var res1 = val.IsSuccess ? val.Output.TrimEnd() : "0";
 
                                     if (!string.IsNullOrEmpty(res1) && int.TryParse(res1, out var isE))
@@ -1510,11 +1504,11 @@ namespace Zennelia.WelsaRo
                                         }
                                         else
                                         {
-                                            val = _shell.ExecuteCommand($"/sbin/uci get mspd48.@free[{i}].type");
+                                            val = session.ExecuteCommand($"/sbin/uci get mspd48.@free[{i}].type");
                                             cfg.Pvv.Type = int.Parse(val.IsSuccess ? val.Output.TrimEnd() : "3");
-                                            val = _shell.ExecuteCommand($"/sbin/uci get mspd48.@free[{i}].device");
+                                            val = session.ExecuteCommand($"/sbin/uci get mspd48.@free[{i}].device");
                                             cfg.Pvv.Device = val.IsSuccess ? val.Output.TrimEnd() : "/dev/ttyAPP3";
-                                            val = _shell.ExecuteCommand($"/sbin/uci get mspd48.@free[{i}].address");
+                                            val = session.ExecuteCommand($"/sbin/uci get mspd48.@free[{i}].address");
                                             cfg.Pvv.Address = val.IsSuccess ? val.Output.TrimEnd() : "1";
 
                                             if (string.IsNullOrEmpty(cfg.Pvv.Device))
@@ -1529,7 +1523,7 @@ namespace Zennelia.WelsaRo
                                 cfg.SettingState.Name = "Чтение параметров настройки ДГУ";
                                 for (var i = 0; i < 2; i++)
                                 {
-                                    val = _shell.ExecuteCommand($"/sbin/uci get mspd48.@dgu[{i}].enable");
+                                    val = session.ExecuteCommand($"/sbin/uci get mspd48.@dgu[{i}].enable");
                                     var res1 = val.IsSuccess ? val.Output.TrimEnd() : "0";
 
                                     if (!string.IsNullOrEmpty(res1) && int.TryParse(res1, out var isE))
@@ -1542,7 +1536,7 @@ namespace Zennelia.WelsaRo
                                                 // Значения по умолчанию
                                                 if (cfg.AsduDesign == 0)
                                                 {
-                                                    cfg.DguList[i].Device = (i == 1) ? "/dev/ttyAPP" + 1 : "/dev/ttyAPP" + 0;
+                                                    cfg.DguList[i].Device = (i == 1) ? "/dev/ttyAPP1" : "/dev/ttyAPP0";
                                                 }
                                                 else
                                                 {
@@ -1555,13 +1549,13 @@ namespace Zennelia.WelsaRo
                                         }
                                         else
                                         {
-                                            val = _shell.ExecuteCommand($"/sbin/uci get mspd48.@dgu[{i}].type");
+                                            val = session.ExecuteCommand($"/sbin/uci get mspd48.@dgu[{i}].type");
                                             cfg.DguList[i].Type = int.Parse(val.IsSuccess ? val.Output.TrimEnd() : "3");
-                                            val = _shell.ExecuteCommand($"/sbin/uci get mspd48.@dgu[{i}].device");
+                                            val = session.ExecuteCommand($"/sbin/uci get mspd48.@dgu[{i}].device");
                                             cfg.DguList[i].Device =
                                                val.IsSuccess ? val.Output.TrimEnd() :
-                                               (cfg.AsduDesign == 0) ? (i == 1) ? "/dev/ttyAPP" + 1 : "/dev/ttyAPP" + 0 : "/dev/ttyAPP3";
-                                            val = _shell.ExecuteCommand($"/sbin/uci get mspd48.@dgu[{i}].address");
+                                               (cfg.AsduDesign == 0) ? (i == 1) ? "/dev/ttyAPP1" : "/dev/ttyAPP0" : "/dev/ttyAPP3";
+                                            val = session.ExecuteCommand($"/sbin/uci get mspd48.@dgu[{i}].address");
                                             cfg.DguList[i].Address = val.IsSuccess ? val.Output.TrimEnd() : "1";
                                         }
                                     }
@@ -1575,12 +1569,12 @@ namespace Zennelia.WelsaRo
                                     module.IsEnable = false;
                                 }
 
-                                val = _shell.ExecuteCommand("/sbin/uci get mspd48.comport1.devices");
-                                var s7 = val.IsSuccess ? val.Output.TrimEnd() : "";
+                                val = session.ExecuteCommand("/sbin/uci get mspd48.comport1.devices");
+                                var devices = val.IsSuccess ? val.Output.TrimEnd() : "";
 
-                                if (!string.IsNullOrEmpty(s7))
+                                if (!string.IsNullOrEmpty(devices))
                                 {
-                                    var mods = s7.Split(' ');
+                                    var mods = devices.Split(' ');
                                     foreach (var mod in mods)
                                     {
                                         if (int.TryParse(mod, out var addr))
@@ -1591,11 +1585,6 @@ namespace Zennelia.WelsaRo
                                                 m.IsEnable = true;
                                             }
                                         }
-                                    }
-
-                                    foreach (var ibp in cfg.Ibps)
-                                    {
-                                        _ = ibp.AkbType;
                                     }
                                 }
                             }
@@ -1648,12 +1637,12 @@ namespace Zennelia.WelsaRo
                         Timeout = TimeSpan.FromSeconds(60)
                     };
 
-                    using (var _shell = new Session())
+                    using (var session = new Session())
                     {
-                        _shell.Open(sessionOptions);
+                        session.Open(sessionOptions);
 
                         var cmd = $"{cfg.Diagnostics.Type} {cfg.Diagnostics.Address}";
-                        var val = _shell.ExecuteCommand(cmd);
+                        var val = session.ExecuteCommand(cmd);
                         if (val.IsSuccess == false)
                         {
                             throw new Exception("Не удалось выполнить команду: " + cmd + "!");
@@ -1708,13 +1697,13 @@ namespace Zennelia.WelsaRo
                         Timeout = TimeSpan.FromSeconds(60)
                     };
 
-                    using (var _shell = new Session())
+                    using (var session = new Session())
                     {
-                        _shell.Open(sessionOptions);
+                        session.Open(sessionOptions);
 
                         cfg.Diagnostics.Result = $"попытка ping -c 1 {cfg.ServerName}\r\n";
                         var cmd = $"ping -c 1 {cfg.ServerName}";
-                        var val = _shell.ExecuteCommand(cmd);
+                        var val = session.ExecuteCommand(cmd);
                         if (val.IsSuccess == false)
                         {
                             throw new Exception("Не удалось выполнить команду: " + cmd + "!");
@@ -1808,30 +1797,29 @@ namespace Zennelia.WelsaRo
                         Timeout = TimeSpan.FromSeconds(60)
                     };
 
-                    using (var _shell = new Session())
+                    using (var session = new Session())
                     {
-                        _shell.Open(sessionOptions);
+                        session.Open(sessionOptions);
                         {
                             var cmd = "ls /dev/ttyU*";
-                            var val = _shell.ExecuteCommand(cmd);
+                            var val = session.ExecuteCommand(cmd);
                             if (val.IsSuccess == false)
                             {
                                 new Exception("Не удалось выполнить команду: " + cmd + "!");
                             }
 
-                            var ss = val.Output;
-                            cfg.Diagnostics.Result = "Порты модема:\r\n" + ss;
+                            cfg.Diagnostics.Result = "Порты модема:\r\n" + val.Output;
                         }
 
                         var type = cfg.ModemType;
                         if (string.IsNullOrEmpty(cfg.GcomLine) || info)
                         {
-                            var val = _shell.ExecuteCommand("uci get network.wan2.device");
+                            var val = session.ExecuteCommand("uci get network.wan2.device");
                             var dev = val.IsSuccess ? val.Output.Trim(new char[] { '\r', '\n' }) : "";
 
                             if (string.IsNullOrEmpty(dev))
                             {
-                                val = _shell.ExecuteCommand("uci get network.wan.device");
+                                val = session.ExecuteCommand("uci get network.wan.device");
                                 dev = val.IsSuccess ? val.Output.Trim(new char[] { '\r', '\n' }) : "";
                             }
 
@@ -1853,7 +1841,7 @@ namespace Zennelia.WelsaRo
                             else
                             {
                                 cfg.GcomLine = "-d /dev/ttyUSB1";
-                                val = _shell.ExecuteCommand("lsusb | grep N58");
+                                val = session.ExecuteCommand("lsusb | grep N58");
                                 var data = val.IsSuccess ? val.Output : "";
                                 if (data.Contains("NEOWAY-N58"))
                                 {
@@ -1870,7 +1858,7 @@ namespace Zennelia.WelsaRo
                         }
 
                         var gcomCmd = $"gcom {cfg.GcomLine}";
-                        var val1 = _shell.ExecuteCommand(gcomCmd);
+                        var val1 = session.ExecuteCommand(gcomCmd);
                         if (val1.IsSuccess == false)
                         {
                             throw new Exception("Не удалось выполнить команду: " + gcomCmd + "!");
@@ -1879,11 +1867,11 @@ namespace Zennelia.WelsaRo
                         var res = val1.Output;
 
                         {
-                            var type1 = "Signal Quality:";
-                            var i = res.IndexOf(type1);
+                            var signalQuality = "Signal Quality:";
+                            var i = res.IndexOf(signalQuality);
                             if (i >= 0)
                             {
-                                var s = res.Substring(i + type1.Length).Split(',');
+                                var s = res.Substring(i + signalQuality.Length).Split(',');
                                 if (s.Length > 0)
                                 {
                                     if (int.TryParse(s[0], out var d))
@@ -1903,7 +1891,7 @@ namespace Zennelia.WelsaRo
                             cfg.Diagnostics.Result += "\r\nРежим работы:\r\n";
                             await Task.Delay(1000);
                             var gcmd = "AT+MODODR";
-                            var mode1 = 0;
+                            var mode = 0;
                             var idx = cfg.GcomLine.IndexOf('/');
                             if (idx >= 0)
                             {
@@ -1929,20 +1917,20 @@ namespace Zennelia.WelsaRo
                                 })
                                 {
                                     if (string.IsNullOrEmpty(s)) continue;
-                                    _shell.ExecuteCommand(s).Check();
+                                    session.ExecuteCommand(s).Check();
                                 }
 
-                                var val = _shell.ExecuteCommand("/tmp/gsmtester.sh");
+                                var val = session.ExecuteCommand("/tmp/gsmtester.sh");
                                 var res2 = val.IsSuccess ? val.Output : "";
                                 if (!string.IsNullOrEmpty(res2))
                                 {
                                     var idx1 = res2.IndexOf(" OK");
                                     if (idx1 >= 0)
                                     {
-                                        var idz2 = res2.IndexOf(":");
-                                        if (idz2 >= 0 && idz2 < idx1)
+                                        var colonIdx = res2.IndexOf(":");
+                                        if (colonIdx >= 0 && colonIdx < idx1)
                                         {
-                                            var s = res2.Substring(idz2 + 1, idx1 - idz2)
+                                            var s = res2.Substring(colonIdx + 1, idx1 - colonIdx)
                                                 .Replace("\r","")
                                                 .Replace("\n", "")
                                                 .Replace(" ", "");
@@ -1968,30 +1956,30 @@ namespace Zennelia.WelsaRo
                                                     {
                                                         case 0:
                                                             {
-                                                                mode1 = 2;
+                                                                mode = 2;
                                                                 break;
                                                             }
                                                         case 1:
                                                             {
-                                                                mode1 = 3;
+                                                                mode = 3;
                                                                 break;
                                                             }
                                                         case 2:
                                                             {
-                                                                mode1 = 1;
+                                                                mode = 1;
                                                                 break;
                                                             }
 
                                                         default:
                                                             {
-                                                                mode1 = 0;
+                                                                mode = 0;
                                                                 break;
                                                             }
                                                     }
                                                 }
                                                 else
                                                 {
-                                                    mode1 = p;
+                                                    mode = p;
                                                 }
                                             }
                                         }
@@ -2002,7 +1990,7 @@ namespace Zennelia.WelsaRo
                                 }
                             }
 
-                            cfg.GsmType = mode1;
+                            cfg.GsmType = mode;
                             cfg.ModemType = type;
                         }
                     }
@@ -2056,19 +2044,19 @@ namespace Zennelia.WelsaRo
                         Timeout = TimeSpan.FromSeconds(60)
                     };
 
-                    using (var _shell = new Session())
+                    using (var session = new Session())
                     {
-                        _shell.Open(sessionOptions);
+                        session.Open(sessionOptions);
 
                         var type = cfg.ModemType;
                         if (string.IsNullOrEmpty(cfg.GcomLine))
                         {
-                            var val = _shell.ExecuteCommand("uci get network.wan2.device");
+                            var val = session.ExecuteCommand("uci get network.wan2.device");
                             var dev = val.IsSuccess ? val.Output.Trim(new char[] { '\r', '\n' }) : "";
 
                             if (string.IsNullOrEmpty(dev))
                             {
-                                val = _shell.ExecuteCommand("uci get network.wan.device");
+                                val = session.ExecuteCommand("uci get network.wan.device");
                                 dev = val.IsSuccess ? val.Output.Trim(new char[] { '\r', '\n' }) : "";
                             }
 
@@ -2150,10 +2138,10 @@ namespace Zennelia.WelsaRo
                                 })
                                 {
                                     if (string.IsNullOrEmpty(s)) continue;
-                                    _shell.ExecuteCommand(s).Check();
+                                    session.ExecuteCommand(s).Check();
                                 }
 
-                                var val = _shell.ExecuteCommand("/tmp/gsmsetter.sh");
+                                var val = session.ExecuteCommand("/tmp/gsmsetter.sh");
                                 var res2 = val.IsSuccess ? val.Output : "";
                                 if (!string.IsNullOrEmpty(res2))
                                 {
@@ -2211,9 +2199,6 @@ namespace Zennelia.WelsaRo
                     socket.Connect(cfg.MspdIp, cfg.ModulSettingPort);
 
                     cfg.ModulesSettingState.Name = "Определение адреса подключенного МКАБ";
-                    var stx = ((char)2).ToString();
-                    var etx = ((char)3).ToString();
-
                     var devid = "";
                     var cmd = "GetCfg";
                     var param = "";
@@ -2231,7 +2216,7 @@ namespace Zennelia.WelsaRo
                         cfg.ModulesSettingState.Name = $"Проверка адреса {mkabaddr}";
 
                         devid = $"9999999{mkabaddr}";
-                        request = TCmdBuilder.CreateCmd(stx, etx, "TM_DPGSM", devid, cmd, param, true, true, false);
+                        request = TCmdBuilder.CreateCmd(Token.Stx, Token.Etx, "TM_DPGSM", devid, cmd, param, true, true, false);
                         Log.DebugFormat("socket.Send cmd=[{0}]", request);
                         socket.Send(Encoding.ASCII.GetBytes(request));
 
@@ -2283,12 +2268,12 @@ namespace Zennelia.WelsaRo
                             devid = $"9999999{mkabaddr}";
                             cmd = "SetCfg";
 
-                            param = $">>,0,0,\r\n";
+                            param = ">>,0,0,\r\n";
                             param += $">,111,1,{cfg.SelectedMkabModel.Address},\r\n";
                             param += $">,109,1,{cfg.SelectedMkabModel.Ename},\r\n";
                             param += $">,110,1,{cfg.SelectedMkabModel.Index},\r\n";
 
-                            request = TCmdBuilder.CreateCmd(stx, etx, "TM_DPGSM", devid, cmd, param, true, true, false);
+                            request = TCmdBuilder.CreateCmd(Token.Stx, Token.Etx, "TM_DPGSM", devid, cmd, param, true, true, false);
 
                             progress.Report(70);
 
@@ -2540,7 +2525,6 @@ namespace Zennelia.WelsaRo
         {
             try
             {
-                var _ = sender as Button;
                 await ComplexDiagnosticsAsync(DataContext);
             }
             catch (Exception exp)
@@ -2581,7 +2565,6 @@ namespace Zennelia.WelsaRo
 
         private void TabItem_GotFocus(object sender, RoutedEventArgs e)
         {
-            var dc = MkabSetComboBox.DataContext;
         }
 
         private void CheckBox_Click(object sender, RoutedEventArgs e)

@@ -29,7 +29,6 @@ namespace Zennelia.WelsaRo.Infrastructure
         private int _bindport;
         private string _communityRead;
         private string _communityWrite;
-        private int _akbType;
 
         public string Description { get; set; }
 
@@ -82,8 +81,6 @@ namespace Zennelia.WelsaRo.Infrastructure
         public string CommunityRead { get => _communityRead; set => Set(ref _communityRead, value); }
 
         public string CommunityWrite { get => _communityWrite; set => Set(ref _communityWrite, value); }
-
-        public int AkbType { get => _akbType; set => Set(ref _akbType, value); }
 
         /// <summary>
         /// Values of the self-test, filled from a worker thread.
